@@ -1,0 +1,8 @@
+namespace Maps.Common.EventAggregatorTypes;
+
+/// <summary>
+/// EventAggregation payload requesting an update of the layer tree layout.
+/// </summary>
+public class UpdateLayerTreeLayout
+{
+}
