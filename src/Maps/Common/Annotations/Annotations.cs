@@ -84,6 +84,15 @@ namespace Maps.Common.Annotations
     }
 
     /// <summary>
+    /// Indicates that the value of the marked element can never be null.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.Property |
+        AttributeTargets.Delegate | AttributeTargets.Field | AttributeTargets.Event)]
+    public sealed class NotNullAttribute : Attribute
+    {
+    }
+
+    /// <summary>
     /// Indicates that the marked parameter is fully handled while the invoked method is running.
     /// </summary>
     [AttributeUsage(AttributeTargets.Parameter)]

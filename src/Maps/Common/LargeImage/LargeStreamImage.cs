@@ -3,8 +3,6 @@ using System.Drawing;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Runtime.Serialization.Formatters.Binary;
-using SystemInterface;
-using SystemInterface.IO;
 using RawImage = Rendario.Imaging.RawImage;
 using RIPL = Rendario.Imaging.RIPL;
 using static Maps.Common.LargeImage.LargeStreamImage;

@@ -9,7 +9,6 @@ using Rendario.Common.Cache;
 using Maps.Common.Utils;
 using Maps.Common.Utils.Logging;
 
-using Maps.Common.MAPSParameters;
 
 namespace Maps.Common.Pyramid
 

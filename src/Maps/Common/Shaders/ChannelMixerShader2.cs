@@ -5,11 +5,9 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using Rendario.Base;
 using Maps.Plugins.Interfaces;
 using System.IO;
 using Rendario.Types;
-using Common.ImageProcessing;
 using OpenCvSharp;
 
 namespace Maps.Common.Shaders

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Threading;
-using Rendario.Types;
 
 namespace Maps.Common.Utils
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Rendario.Types;
 using SystemInterface.IO;
 
 namespace Maps.Common.Utils

@@ -10,7 +10,6 @@ using Rendario.Common.Cache;
 using Maps.Common.Utils;
 using Maps.Common.Properties;
 
-using Perseus.Imaging;
 
 
 namespace Maps.Common.Various

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.ComponentModel;
 using System.Threading;
-using Maps.LoggingService;
 
 namespace Rendario.Applications.Common
 {
