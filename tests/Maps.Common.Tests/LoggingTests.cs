@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using Maps.Common.Properties;
+using Maps.Common.Utils.LogHelper;
 using Xunit;
 
 namespace Maps.Common.Tests
@@ -13,7 +15,7 @@ namespace Maps.Common.Tests
 
             public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
             {
-                lock (Events) Events.Add(eventType + "|" + message);
+                lock (Events) Events.Add(eventType + "|" + source + "|" + message);
             }
 
             public override void Write(string message) { }
@@ -21,20 +23,43 @@ namespace Maps.Common.Tests
             public override void WriteLine(string message) { }
         }
 
-        [Fact]
-        public void PropertiesLogReachesATraceListenerWithItsSeverity()
+        private static List<string> Record(Action action)
         {
             var recorder = new Recorder();
             Trace.Listeners.Add(recorder);
             try
             {
-                Log.Warning("disk {almost} full");
-                Assert.Contains("Warning|disk [almost] full", recorder.Events);
+                action();
+                return recorder.Events;
             }
             finally
             {
                 Trace.Listeners.Remove(recorder);
             }
+        }
+
+        [Fact]
+        public void PropertiesLogReachesATraceListenerWithItsSeverity()
+        {
+            var events = Record(() => Log.Warning("disk {almost} full"));
+            Assert.Contains("Warning|General|disk [almost] full", events);
+        }
+
+        [Fact]
+        public void AnErrorWithAnExceptionLogsEveryNestedException()
+        {
+            var events = Record(() => Log.Error("load failed", new InvalidOperationException("outer", new ArgumentException("inner"))));
+            Assert.Contains(events, e => e.StartsWith("Error|InternalError|The following 2 errors are nested exceptions from: load failed"));
+            Assert.Contains(events, e => e.StartsWith("Error|DefaultErrorLogPolicy|System.ArgumentException: inner"));
+            Assert.Contains("Error|General|no exception", Record(() => Log.Error("no exception", null)));
+        }
+
+        [Fact]
+        public void LogHelperWritesUnderItsSeverityCategoryAndRejectsABlankOriginator()
+        {
+            var events = Record(() => LogHelper.GetLogger("Stage").Write("moved", LogHelperSeverity.Verbose));
+            Assert.Contains("Verbose|Verbose|moved", events);
+            Assert.Throws<ArgumentNullException>(() => LogHelper.GetLogger(" "));
         }
     }
 }

@@ -1,0 +1,36 @@
+using System.IO;
+using Maps.Common.Utils;
+using Xunit;
+
+namespace Maps.Common.Tests
+{
+    public class MachineTests
+    {
+        [Fact]
+        public void ScreenshotsAreSavedOnePerScreenInThePatternsFormat()
+        {
+            using (var folder = new TestFolder())
+            {
+                var files = ScreenShotHelper.SaveAndTakeAllScreensScreenShot(folder.Path, "shot {0}.png ");
+
+                Assert.NotEmpty(files);
+                Assert.Equal(Path.Combine(folder.Path, "shot 0.png"), files[0]);
+                using (var image = System.Drawing.Image.FromFile(files[0]))
+                {
+                    Assert.Equal(System.Drawing.Imaging.ImageFormat.Png, image.RawFormat);
+                    Assert.True(image.Width > 0);
+                }
+            }
+        }
+
+        [Fact]
+        public void SystemInfoAnswersWithItsFallbackWhereWmiIsMissing()
+        {
+            Assert.False(string.IsNullOrEmpty(SystemInfo.GetOSFriendlyName()));
+            var memory = SystemInfo.GetPhysicalMemoryFormatted();
+            Assert.True(memory == "Unknown" || memory.EndsWith(" GB"));
+            var paging = SystemInfo.GetPagingFileSizeFormatted();
+            Assert.True(paging == "Unknown" || paging.EndsWith(" GB"));
+        }
+    }
+}
