@@ -3,6 +3,7 @@ using System;
 using System.Windows;
 using System.Windows.Media;
 using Maps.Common.Types;
+using PointD = System.Windows.Point;
 
 namespace Maps.Common.TilingMath
 {
@@ -305,7 +306,7 @@ namespace Maps.Common.TilingMath
         /// </summary>
         public PointLength RotateForScanRotation(PointLength point)
         {
-            Matrix m = new Matrix();
+            Matrix m = Matrix.Identity;
             // Rotation is about the region centre, so the centre itself stays fixed. Throws if no
             // angle was given.
             m.RotateAt((this.scanRotationAngle).GetValue(AngleUnit.Degrees), centerPosition.X.RawValue, centerPosition.Y.RawValue);
@@ -319,7 +320,7 @@ namespace Maps.Common.TilingMath
         /// </summary>
         public PointLength RotateAgainstScanRotation(PointLength point)
         {
-            Matrix m = new Matrix();
+            Matrix m = Matrix.Identity;
             // Negating the angle undoes RotateForScanRotation about the same centre.
             m.RotateAt(-this.scanRotationAngle.GetValue(AngleUnit.Degrees), centerPosition.X.RawValue, centerPosition.Y.RawValue);
             Point fp = new Point(point.X.RawValue, point.Y.RawValue);
@@ -332,7 +333,7 @@ namespace Maps.Common.TilingMath
         /// </summary>
         public static PointLength RotateForScanRotation(PointLength center, Angle scanRot, PointLength point)
         {
-            Matrix m = new Matrix();
+            Matrix m = Matrix.Identity;
             m.RotateAt(scanRot.GetValue(AngleUnit.Degrees), center.X.RawValue, center.Y.RawValue);
             Point fp = new Point(point.X.RawValue, point.Y.RawValue);
             fp = m.Transform(fp);
@@ -344,7 +345,7 @@ namespace Maps.Common.TilingMath
         /// </summary>
         public static PointLength RotateAgainstScanRotation(PointLength center, Angle scanRot, PointLength point)
         {
-            Matrix m = new Matrix();
+            Matrix m = Matrix.Identity;
             m.RotateAt(-scanRot.GetValue(AngleUnit.Degrees), center.X.RawValue, center.Y.RawValue);
             Point fp = new Point(point.X.RawValue, point.Y.RawValue);
             fp = m.Transform(fp);
