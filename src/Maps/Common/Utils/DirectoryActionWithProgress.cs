@@ -89,9 +89,9 @@ namespace Maps.Common.Utils
             public DirectoryItem(string name)
             {
                 FullName = name;
-                // Only backslash separators are split, so Name is the last segment of a Windows
-                // path; a name without a backslash is returned whole.
-                Name = name.Split('\\').Last();
+                // Both separators are split, so Name is the last segment of a path on any
+                // platform; a name without a separator is returned whole.
+                Name = name.Split('\\', '/').Last();
             }
         }
 

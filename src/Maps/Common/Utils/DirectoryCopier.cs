@@ -65,6 +65,8 @@ namespace Maps.Common.Utils
                     // Exclusion matches the bare file name at any depth, not a relative path.
                     if (ShouldFileBeSkipped(item.Name))
                     {
+                        // A skipped file still counts toward progress, so a run with exclusions reaches 100.
+                        Progress = (int)((100.0 * (++nItemsCopied)) / Items.Count);
                         continue;
                     }
 
