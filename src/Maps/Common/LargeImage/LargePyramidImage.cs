@@ -4,7 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Media.Imaging;
 using Rendario.Imaging;
-using Rendario.Imaging.RawImage;
+using static Rendario.Imaging.RawImage;
 using Maps.Common.Pyramid;
 using Maps.Common.Utils;
 using Point = System.Drawing.Point;

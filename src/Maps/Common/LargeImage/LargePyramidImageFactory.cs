@@ -1,7 +1,8 @@
 using System;
 using System.Drawing.Imaging;
 using System.IO;
-using Rendario.Imaging.RawImage;
+using Rendario.Imaging;
+using static Rendario.Imaging.RawImage;
 using Maps.Common.Pyramid;
 
 namespace Maps.Common.LargeImage

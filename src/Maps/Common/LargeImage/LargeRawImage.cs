@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using Rendario.Imaging;
-using Rendario.Imaging.RawImage;
+using static Rendario.Imaging.RawImage;
 using Maps.Common.Utils;
 
 namespace Maps.Common.LargeImage

@@ -1,4 +1,5 @@
-using Rendario.Imaging.RawImage;
+using Rendario.Imaging;
+using static Rendario.Imaging.RawImage;
 
 namespace Maps.Common.LargeImage
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
-using Rendario.Imaging.RawImage;
+using Rendario.Imaging;
+using static Rendario.Imaging.RawImage;
 using System.IO;
 using BitMiracle.LibTiff.Classic;
 using Maps.Common.LargeImage.LargeTiffImageUtil;

@@ -1,5 +1,6 @@
 using System.Drawing;
-using Rendario.Imaging.RawImage;
+using Rendario.Imaging;
+using static Rendario.Imaging.RawImage;
 using Maps.Common.Utils;
 
 namespace Maps.Common.LargeImage
