@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using Maps.Common.Utils;
 using Xunit;
@@ -9,6 +10,9 @@ namespace Maps.Common.Tests
         [Fact]
         public void ScreenshotsAreSavedOnePerScreenInThePatternsFormat()
         {
+            // Mono's WinForms loads GTK+ 2 for its colours unless the desktop is KDE, and OpenCV's
+            // native library brings GTK+ 3: the two in one process abort it.
+            Environment.SetEnvironmentVariable("DESKTOP_SESSION", "KDE");
             using (var folder = new TestFolder())
             {
                 var files = ScreenShotHelper.SaveAndTakeAllScreensScreenShot(folder.Path, "shot {0}.png ");

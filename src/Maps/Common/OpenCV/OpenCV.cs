@@ -75,11 +75,11 @@ namespace Maps.Common.OpenCV
             // PhaseCorrelate needs equal-size inputs, so the pattern is centred in a zero canvas
             // the size of the search image. The returned shift is therefore relative to the
             // centres.
-            var patternTemplateContained = new Mat(search_8bpp.Size(), MatType.CV_32FC1, 0);
+            var patternTemplateContained = new Mat(search_8bpp.Size(), MatType.CV_32FC1, new Scalar(0));
             Filters.SetImageDataInCenterOfOtherImage(pattern_32bpp, pattern_32bpp.Width, pattern_32bpp.Height, patternTemplateContained, patternTemplateContained.Width, patternTemplateContained.Height);
 
             // An empty window array means no Hann window is applied.
-            var hann = InputArray.Create(0);
+            var hann = new Mat();
             double response;
             var centerShift = Cv2.PhaseCorrelate(patternTemplateContained, search_32bpp, hann, out response);
 
@@ -192,7 +192,7 @@ namespace Maps.Common.OpenCV
             foundPointsMat = foundPointsMat.Reshape(1, new[] { foundPoints.Count, 2 });
 
             //  compute the offset using rigid tra
-            Mat affine2DTransform = Cv2.EstimateAffinePartial2D(foundPointsMat, sourcePointsMat, null, RobustEstimationAlgorithms.Ransac);
+            Mat affine2DTransform = Cv2.EstimateAffinePartial2D(foundPointsMat, sourcePointsMat, null, RobustEstimationAlgorithms.RANSAC);
             // A null or empty matrix means RANSAC found no consistent transform.
             if (affine2DTransform == null || affine2DTransform.Width == 0 || affine2DTransform.Height == 0)
             {
@@ -234,7 +234,7 @@ namespace Maps.Common.OpenCV
             Cv2.WarpAffine(newImage, newImage, rotationMatrix, new OpenCvSharp.Size(max, max), InterpolationFlags.Cubic, BorderTypes.Constant, borderValue);
 
             //  Move image to the offset is allinged back the original pic
-            Mat translationMatrix = new Mat(new List<int> { 2, 3 }, rotationMatrix.Type(), 0);
+            Mat translationMatrix = new Mat(new List<int> { 2, 3 }, rotationMatrix.Type(), new Scalar(0));
             translationMatrix.Set(0, 0, 1d);
             translationMatrix.Set(1, 1, 1d);
             translationMatrix.Set(0, 2, centerXOffset);

@@ -612,7 +612,7 @@ namespace Maps.Common.OpenCV
       int width = image.Width;
 
       Point2f imgCenter = new Point2f(width / 2.0f, height / 2.0f);
-      Mat rotMatrix = Cv2.GetRotationMatrix2D(imgCenter, rotation);
+      Mat rotMatrix = Cv2.GetRotationMatrix2D(imgCenter, rotation, 1);
       double absCos = Math.Abs(rotMatrix.At<double>(0, 0));
       double absSin = Math.Abs(rotMatrix.At<double>(0, 1));
       // The axis-aligned box that holds the rotated image. For example, 100x50 at 90 degrees gives
@@ -644,7 +644,7 @@ namespace Maps.Common.OpenCV
 
     private unsafe Size GetRotatedImageSize(int width, int height, double rotation)
     {
-      Mat rotMatrix = Cv2.GetRotationMatrix2D(new Point2f(width / 2.0f, height / 2.0f), rotation);
+      Mat rotMatrix = Cv2.GetRotationMatrix2D(new Point2f(width / 2.0f, height / 2.0f), rotation, 1);
       // This is the column count of the 2x3 rotation matrix.
       int rotType = 3;
       double absCos = Math.Abs(DirectMemoryHandler.GetDouble(rotMatrix.DataPointer, rotMatrix.Type().Value, rotType, 0, 0, rotMatrix));
