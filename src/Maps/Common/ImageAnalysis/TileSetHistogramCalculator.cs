@@ -299,7 +299,7 @@ namespace Maps.Common.ImageAnalysis
         /// <param name="imagePart">The image part to remove</param>
         private void RemoveImagePart(ImageFileHelper.ImagePart imagePart)
         {
-            innerCalculator.AddBitmapBuffer(imagePart.ImageBuffer);
+            innerCalculator.RemoveBitmapBuffer(imagePart.ImageBuffer);
         }
 
         #region IDisposable Members

@@ -771,7 +771,7 @@ namespace Maps.Common.Pyramid
 
         public event EventHandler<ImageLoadedEventArgs> QueuedImageLoaded;
 
-        protected void OnQueuedImageLoaded(Image image, int level, int column, int row)
+        protected void OnQueuedImageLoaded(System.Drawing.Image image, int level, int column, int row)
         {
             var evt = QueuedImageLoaded;
             if (evt != null)

@@ -377,7 +377,7 @@ namespace Maps.Common.Pyramid
         }
 
         public event EventHandler<ImageLoadedEventArgs> QueuedImageLoaded;
-        protected void OnQueuedImageLoaded(Image image, int level, int column, int row)
+        protected void OnQueuedImageLoaded(System.Drawing.Image image, int level, int column, int row)
         {
             EventHandler<ImageLoadedEventArgs> handler = QueuedImageLoaded;
             if (handler != null)

@@ -9,6 +9,10 @@ namespace Maps.Common.Shaders
 	public class ChannelMixerSource
 	{
 		public byte[] SourcePixels { get; set; }
+		/// <summary>
+		/// The layer as an image, for the GPU mixer.
+		/// </summary>
+		public System.Windows.Media.Imaging.BitmapSource BitmapSource { get; set; }
 		public bool Additive { get; set; }
 		public bool IsVisible { get; set; }
 		public double Opacity { get; set; }

@@ -311,9 +311,9 @@ namespace Maps.Common.Utils
 				}
 
 				BitmapMetadata metadata = (BitmapMetadata)decoder.Frames[0].Metadata;
-				// Metadata is taken only from the first frame's Subject field; the later frames
-				// carry only pixels.
-				string xmlString = metadata.Subject;
+				// Metadata is taken only from the first frame's Title, the image description where
+				// Write and AppendToTiff store it; the later frames carry only pixels.
+				string xmlString = metadata.Title;
 
 				InitializeFromXmlString(xmlString);
 
@@ -344,7 +344,6 @@ namespace Maps.Common.Utils
 			BitmapMetadata metadata = new BitmapMetadata("tiff");
 			//Заносим xml-описание в свойство Title первого кадра
 			string xmlString = WriteToXmlString();
-			// Write stores the XML in Title while Read reads it from Subject.
 			metadata.Title = xmlString;
 			// Planes[0] must exist and have a BitmapSource, otherwise this throws; an image with
 			// no planes cannot be written.

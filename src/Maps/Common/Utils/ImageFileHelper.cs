@@ -729,7 +729,7 @@ namespace Maps.Common.Utils
                     this.CameraRangeBits = null;
                     this.convertToGrayscale = true;
                 }
-                else if (imageInfo.PixelType == PixelType.UNKNOWN || imageInfo.PixelType == PixelType.UINT8)
+                else if (imageInfo.PixelType == PixelType.Unknown || imageInfo.PixelType == PixelType.UINT8)
                 {
                    
                         // If we have color image, samples per pixel is 1 and we have 8 bit per pixel, then we know these are

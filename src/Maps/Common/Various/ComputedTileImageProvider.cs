@@ -719,7 +719,7 @@ namespace Maps.Common.Various
 		}
 
 		public event EventHandler<ImageLoadedEventArgs> QueuedImageLoaded;
-		protected void OnQueuedImageLoaded(Image image, int level, int column, int row)
+		protected void OnQueuedImageLoaded(System.Drawing.Image image, int level, int column, int row)
 		{
 			EventHandler<ImageLoadedEventArgs> loaded = QueuedImageLoaded;
 			if (loaded != null)
