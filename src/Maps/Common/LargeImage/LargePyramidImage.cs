@@ -6,6 +6,7 @@ using System.Windows.Media.Imaging;
 using Rendario.Imaging;
 using static Rendario.Imaging.RawImage;
 using Maps.Common.Pyramid;
+using Maps.Common.Various;
 using Maps.Common.Utils;
 using Point = System.Drawing.Point;
 using Size = System.Drawing.Size;

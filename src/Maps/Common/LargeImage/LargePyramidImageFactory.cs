@@ -4,6 +4,7 @@ using System.IO;
 using Rendario.Imaging;
 using static Rendario.Imaging.RawImage;
 using Maps.Common.Pyramid;
+using Maps.Common.Various;
 
 namespace Maps.Common.LargeImage
 {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Threading;
 using Rendario.Common.Cache;
 using Maps.Common.Utils;
+using Maps.Common.Various;
 using Maps.Common.Utils.Logging;
 
 
@@ -22,7 +23,7 @@ namespace Maps.Common.Pyramid
     {
         private readonly string fileSystemLocation;
         private readonly bool privateCache;
-        private readonly BitmapCache imageCache;
+        private readonly PerseusBitmapCache imageCache;
         private Queue<string, ImageLoadRequest> imageLoadRequestQueue;
         private ManualResetEvent quitWorkerThreads;
         private Thread imageLoadThread;
@@ -44,20 +45,20 @@ namespace Maps.Common.Pyramid
         }
 
         public TileImageProvider(string fileSystemLocation, Size tileSize, string filePathTemplate, long cacheSize)
-            : this(fileSystemLocation, tileSize, filePathTemplate, new BitmapCache(cacheSize))
+            : this(fileSystemLocation, tileSize, filePathTemplate, new PerseusBitmapCache(cacheSize))
         {
             // Only a cache this provider created for itself is disposed with it. A cache passed in
             // by the caller is left to its owner.
             privateCache = true;
         }
 
-        public TileImageProvider(string fileSystemLocation, Size tileSize, string filePathTemplate, BitmapCache cache)
+        public TileImageProvider(string fileSystemLocation, Size tileSize, string filePathTemplate, PerseusBitmapCache cache)
         {
             imageCache = cache;
             this.fileSystemLocation = fileSystemLocation;
             TileSize = tileSize;
             FilePathTemplate = filePathTemplate;
-            diskFormat = Utilities.UndefinedPixelFormat;
+            diskFormat = ImageUtilities.UndefinedPixelFormat;
             Initialize();
         }
 
@@ -72,7 +73,7 @@ namespace Maps.Common.Pyramid
             threadNameId++;
             // The disk format is taken from tile (0,0,0). If that file does not exist yet, the
             // format stays undefined until the first save fixes it.
-            DiskFormat = this.GetImageFormat(0, 0, 0);
+            DiskPixelFormat = this.GetImageFormat(0, 0, 0);
         }
 
         /// <summary>
@@ -110,7 +111,7 @@ namespace Maps.Common.Pyramid
                 using (Stream stream = new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     System.Windows.Media.Imaging.BitmapDecoder bitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat, System.Windows.Media.Imaging.BitmapCacheOption.Default);
-                    return Utilities.ConvertPixelFormat(bitmapDecoder.Frames[0].Format);
+                    return ImageUtilities.ConvertPixelFormat(bitmapDecoder.Frames[0].Format);
                 }
             }
             return PixelFormat.Undefined;
@@ -127,7 +128,7 @@ namespace Maps.Common.Pyramid
                     return bitmapDecoder.Frames[0].Format;
                 }
             }
-            return Utilities.UndefinedPixelFormat;
+            return ImageUtilities.UndefinedPixelFormat;
         }
 
         private void ImageLoadThread()
@@ -266,7 +267,7 @@ namespace Maps.Common.Pyramid
             // The decoded frame is converted to Format (Bgra32 unless overridden), so cached
             // bitmaps have one uniform pixel format.
             bitmapSource = ConvertLoadedImageToOwnFormat(bitmapSource);
-            return Utilities.GetBitmap(bitmapSource);
+            return ImageUtilities.GetBitmap(bitmapSource);
         }
 
         private Bitmap LoadImageRecycleCache(string fullPath)
@@ -301,7 +302,7 @@ namespace Maps.Common.Pyramid
 
             // The validator is built from the decoded image's size and not from TileSize, so an
             // image with a different size only reuses a free bitmap of that same size.
-            BitmapValidator bitmapValidator = new BitmapValidator(new Size(bitmapSource.PixelWidth, bitmapSource.PixelHeight), Utilities.ConvertPixelFormat(Format));
+            BitmapValidator bitmapValidator = new BitmapValidator(new Size(bitmapSource.PixelWidth, bitmapSource.PixelHeight), ImageUtilities.ConvertPixelFormat(Format));
             lock (imageCache)
             {
                 Bitmap bitmap;
@@ -328,7 +329,7 @@ namespace Maps.Common.Pyramid
                 }
                 // Pixels are copied while the cache lock is still held, so no other thread can
                 // hand out or recycle this bitmap half-written.
-                Utilities.CopyToBitmap(bitmapSource, bitmap);
+                ImageUtilities.CopyToBitmap(bitmapSource, bitmap);
 
                 return bitmap;
             }
@@ -341,7 +342,7 @@ namespace Maps.Common.Pyramid
         /// </summary>
         private Bitmap CreateImageRecycleCache()
         {
-            BitmapValidator bitmapValidator = new BitmapValidator(TileSize, Utilities.ConvertPixelFormat(Format));
+            BitmapValidator bitmapValidator = new BitmapValidator(TileSize, ImageUtilities.ConvertPixelFormat(Format));
             lock (imageCache)
             {
                 Bitmap bitmap = imageCache.GetFreeItem(bitmapValidator.IsBitmapSuitable);
@@ -406,12 +407,12 @@ namespace Maps.Common.Pyramid
             }
         }
 
-        public ImageCacheState CheckImage(int level, int column, int row)
+        public ImageCacheState CheckImage(int level, int column, int row, bool invalidOk = true)
         {
             string filename = GenerateFilename(level, column, row);
             // This reads the cache without taking its lock, so the answer can be stale by the time
             // the caller acts on it.
-            if (imageCache.IsCached(filename))
+            if (imageCache.IsCached(filename) && (invalidOk || !imageCache.IsInvalid(filename)))
             {
                 return ImageCacheState.Cached;
             }
@@ -465,11 +466,16 @@ namespace Maps.Common.Pyramid
         /// empty image.  Place the image in the cache if it is not already there. Then
         /// return the image.
         /// </summary>
-        public Reference<Bitmap> GetImage(int level, int column, int row)
+        public Reference<Bitmap> GetImage(int level, int column, int row, bool invalidOk = true)
         {
             lock (imageCache)
             {
                 string filename = GenerateFilename(level, column, row);
+                // Without invalidOk an invalidated entry is dropped, so the tile is loaded afresh.
+                if (!invalidOk && imageCache.IsInvalid(filename))
+                {
+                    imageCache.Remove(filename);
+                }
                 Reference<Bitmap> reference = imageCache.Get(filename);
                 if (reference == null)
                 {
@@ -499,7 +505,7 @@ namespace Maps.Common.Pyramid
 
         public virtual Bitmap CreateImage(Size size)
         {
-            Bitmap bitmap = new Bitmap(size.Width, size.Height, Utilities.ConvertPixelFormat(Format));
+            Bitmap bitmap = new Bitmap(size.Width, size.Height, ImageUtilities.ConvertPixelFormat(Format));
             return bitmap;
         }
 
@@ -541,16 +547,16 @@ namespace Maps.Common.Pyramid
         {
             // The first image saved while the format is still undefined sets the disk format, and
             // every later save is converted to match it.
-            if (DiskFormat == Utilities.UndefinedPixelFormat)
+            if (DiskPixelFormat == ImageUtilities.UndefinedPixelFormat)
             {
-                DiskFormat = sourceImage.Format;
+                DiskPixelFormat = sourceImage.Format;
             }
-            else if(sourceImage.Format != DiskFormat)
+            else if(sourceImage.Format != DiskPixelFormat)
             {
                 System.Windows.Media.Imaging.FormatConvertedBitmap fc = new System.Windows.Media.Imaging.FormatConvertedBitmap();
                 fc.BeginInit();
                 fc.Source = sourceImage;
-                fc.DestinationFormat = DiskFormat;
+                fc.DestinationFormat = DiskPixelFormat;
                 fc.EndInit();
                 return fc;
             }
@@ -637,7 +643,7 @@ namespace Maps.Common.Pyramid
                 // per-level or per-column subfolders.
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
 
-                System.Windows.Media.Imaging.BitmapSource bitmapSource = Utilities.GetBitmapSource(image);
+                System.Windows.Media.Imaging.BitmapSource bitmapSource = ImageUtilities.GetBitmapSource(image);
                 bitmapSource = ConvertSavedImageToDiskFormat(bitmapSource);
 
                 System.Windows.Media.Imaging.BitmapEncoder bitmapEncoder = null;
@@ -797,7 +803,7 @@ namespace Maps.Common.Pyramid
         /// <summary>
         /// Pixel format top use for storing images on disk.
         /// </summary>
-        public virtual System.Windows.Media.PixelFormat DiskFormat
+        public virtual System.Windows.Media.PixelFormat DiskPixelFormat
         {
             get
             {
@@ -938,7 +944,7 @@ namespace Maps.Common.Pyramid
             if (bitmapSourceBuffer == null || !bitmapSourceBuffer.CheckAccess())
             {
                 transformedBitmapBuffer = null;
-                bitmapSourceBuffer = new System.Windows.Media.Imaging.WriteableBitmap(pixelWidth, pixelHeight, 96, 96, pixelFormat, Utilities.ConvertPalette(palette));
+                bitmapSourceBuffer = new System.Windows.Media.Imaging.WriteableBitmap(pixelWidth, pixelHeight, 96, 96, pixelFormat, ImageUtilities.ConvertPalette(palette));
             }
             else if (bitmapSourceBuffer.PixelWidth != pixelWidth || bitmapSourceBuffer.PixelHeight != pixelHeight || bitmapSourceBuffer.Format != pixelFormat)
             {
@@ -995,7 +1001,7 @@ namespace Maps.Common.Pyramid
                     formatBitmapBuffer.DestinationFormat = Format;
                     // The palette only matters when Format is paletted. For the default Bgra32 it
                     // is ignored.
-                    formatBitmapBuffer.DestinationPalette = Utilities.ConvertPalette(palette);
+                    formatBitmapBuffer.DestinationPalette = ImageUtilities.ConvertPalette(palette);
                     // With AlphaThreshold at 1, only fully transparent source pixels become
                     // transparent when converting to a paletted format.
                     formatBitmapBuffer.AlphaThreshold = 1;

@@ -169,6 +169,27 @@ namespace Maps.Common.Utils
         }
 
         /// <summary>
+        /// The same, with the GDI+ format of the file's pixels; false also when there is none.
+        /// </summary>
+        public static bool GetImageParameters(string path, out int width, out int height, out System.Drawing.Imaging.PixelFormat format)
+        {
+            format = System.Drawing.Imaging.PixelFormat.Undefined;
+            if (!GetImageParameters(path, out width, out height, out WpfPixelFormat wpfFormat))
+            {
+                return false;
+            }
+            try
+            {
+                format = ConvertPixelFormat(wpfFormat);
+                return true;
+            }
+            catch (NotSupportedException)
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// A GDI+ bitmap with the source's pixels, in the matching format.
         /// </summary>
         public static Bitmap GetBitmap(BitmapSource source)

@@ -139,7 +139,7 @@ namespace Maps.Common.Various
             imageLoadThread.Start();
 			// The disk format is read from the 0-0-0 tile; it stays undefined when that file
 			// cannot be read.
-			DiskFormat = GetImageFormat(0, 0, 0);
+			DiskPixelFormat = GetImageFormat(0, 0, 0);
             string tiffCompressOption = System.Configuration.ConfigurationManager.AppSettings["TiffCompressOption"];
 
             if(!string.IsNullOrEmpty(tiffCompressOption))
@@ -247,7 +247,7 @@ namespace Maps.Common.Various
 				source = decoder.Frames[0];
 			}
 			source = ConvertLoadedImageToOwnFormat(source);
-			return Pyramid.Utilities.GetBitmap(source);
+			return ImageUtilities.GetBitmap(source);
 		}
 
 		private Reference<Bitmap> LoadImageRecycleCache(String fullPath, Boolean keepAsTopmost)
@@ -286,7 +286,7 @@ namespace Maps.Common.Various
 			{
 				bitmap = CreateImage(new Size(source.PixelWidth, source.PixelHeight));
 			}
-			Pyramid.Utilities.CopyToBitmap(source, bitmap);
+			ImageUtilities.CopyToBitmap(source, bitmap);
 			lock(imageCache)
 			{
 				if(imageCache.IsCached(fullPath))
@@ -488,7 +488,7 @@ namespace Maps.Common.Various
 		    }
 		}
 
-		public virtual ImageCacheState CheckImage(int level, int column, int row)
+		public virtual ImageCacheState CheckImage(int level, int column, int row, bool invalidOk = true)
         {
 			String fullPath = GenerateFilename(level, column, row);
 
@@ -505,7 +505,7 @@ namespace Maps.Common.Various
 						return ImageCacheState.Cached;
 					}
 				}
-				else if (imageCache.IsCached(fullPath))
+				else if (imageCache.IsCached(fullPath) && (invalidOk || !imageCache.IsInvalid(fullPath)))
 				{
 					return ImageCacheState.Cached;
 				}
@@ -545,17 +545,20 @@ namespace Maps.Common.Various
 			}
         }
 
-		public Reference<Bitmap> GetImage(int level, int column, int row)
+		public Reference<Bitmap> GetImage(int level, int column, int row, bool invalidOk = true)
 		{
 			String fullPath = GenerateFilename(level, column, row);
 			Reference<Bitmap> reference;
 			lock(imageCache)
 			{
-				// An invalidated entry is still returned below, while a background reload is
-				// queued to replace it.
+				// With invalidOk an invalidated entry is still returned below, while a background
+				// reload is queued to replace it; without it the entry is dropped and reloaded here.
 				if(imageCache.IsInvalid(fullPath))
 				{
-					QueueLoad(level, column, row);
+					if (invalidOk)
+						QueueLoad(level, column, row);
+					else
+						imageCache.Remove(fullPath);
 				}
 				reference = imageCache.Get(fullPath);
 			}
@@ -622,16 +625,16 @@ namespace Maps.Common.Various
 		{
 			// The first image saved while the disk format is undefined fixes the disk format, and
 			// later saves are converted to it.
-			if (DiskFormat == ImageUtilities.UndefinedPixelFormat)
+			if (DiskPixelFormat == ImageUtilities.UndefinedPixelFormat)
 			{
-				DiskFormat = sourceImage.Format;
+				DiskPixelFormat = sourceImage.Format;
 			}
-			else if (sourceImage.Format != DiskFormat)
+			else if (sourceImage.Format != DiskPixelFormat)
 			{
 				FormatConvertedBitmap source = new FormatConvertedBitmap();
 				source.BeginInit();
 				source.Source = sourceImage;
-				source.DestinationFormat = DiskFormat;
+				source.DestinationFormat = DiskPixelFormat;
 				source.EndInit();
 
 				return (BitmapSource)source;
@@ -744,7 +747,7 @@ namespace Maps.Common.Various
         {
             var fullPath = GenerateFilename(level, column, row);
             Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
-			var bitmapSource = Pyramid.Utilities.GetBitmapSource(image);
+			var bitmapSource = ImageUtilities.GetBitmapSource(image);
 			bitmapSource = ConvertSavedImageToDiskFormat(bitmapSource);
 			BitmapEncoder encoder = null;
 
@@ -902,7 +905,7 @@ namespace Maps.Common.Various
 			}
 		}
 
-		public virtual PixelFormat DiskFormat
+		public virtual PixelFormat DiskPixelFormat
 		{
 			get { return diskFormat; }
 			set
@@ -1032,7 +1035,7 @@ namespace Maps.Common.Various
 			if (bitmapSourceBuffer == null || !bitmapSourceBuffer.CheckAccess())
 			{
 				transformedBitmapBuffer = null;
-				bitmapSourceBuffer = new WriteableBitmap(pixelWidth, pixelHeight, 96.0, 96.0, pixelFormat, Pyramid.Utilities.ConvertPalette(palette));
+				bitmapSourceBuffer = new WriteableBitmap(pixelWidth, pixelHeight, 96.0, 96.0, pixelFormat, ImageUtilities.ConvertPalette(palette));
 			}
 			else
 			{
@@ -1068,7 +1071,7 @@ namespace Maps.Common.Various
                     formatBitmapBuffer.BeginInit();
                     formatBitmapBuffer.Source = transformedBitmapBuffer;
                     formatBitmapBuffer.DestinationFormat = Format;
-					formatBitmapBuffer.DestinationPalette = Pyramid.Utilities.ConvertPalette(palette);
+					formatBitmapBuffer.DestinationPalette = ImageUtilities.ConvertPalette(palette);
                     // With an AlphaThreshold of 1, only fully transparent pixels map to the
                     // palette's transparent entry in indexed formats.
                     formatBitmapBuffer.AlphaThreshold = 1;

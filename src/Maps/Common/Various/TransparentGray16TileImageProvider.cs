@@ -3,6 +3,7 @@ using System.Drawing;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+using Maps.Common.Pyramid;
 using Maps.Common.Utils;
 using Size = System.Drawing.Size;
 
