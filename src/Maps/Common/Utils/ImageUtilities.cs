@@ -195,6 +195,17 @@ namespace Maps.Common.Utils
         public static Bitmap GetBitmap(BitmapSource source)
         {
             var bitmap = new Bitmap(source.PixelWidth, source.PixelHeight, ConvertPixelFormat(source.Format));
+            if (bitmap.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed)
+            {
+                // Gray8 has no palette of its own: its values index a grey ramp.
+                var palette = bitmap.Palette;
+                for (int i = 0; i < palette.Entries.Length; i++)
+                {
+                    var color = source.Palette != null && i < source.Palette.Colors.Count ? source.Palette.Colors[i] : System.Windows.Media.Color.FromRgb((byte)i, (byte)i, (byte)i);
+                    palette.Entries[i] = System.Drawing.Color.FromArgb(color.A, color.R, color.G, color.B);
+                }
+                bitmap.Palette = palette;
+            }
             CopyToBitmap(source, bitmap);
             return bitmap;
         }
