@@ -65,14 +65,6 @@ namespace Rendario.Common.Cache
             }
         }
 
-        public bool IsCached(string key)
-        {
-            lock (syncRoot)
-            {
-                return entries.ContainsKey(key);
-            }
-        }
-
         /// <summary>Drops the item; it is disposed once no reference to it is held.</summary>
         public bool Remove(string key)
         {

@@ -15,15 +15,13 @@ namespace Rendario.Common.Cache
         {
         }
 
+        /// <summary>The id names the shared resource; nothing reads it.</summary>
         public SharedDisposable(T resource, Guid id)
         {
             Resource = resource;
-            Id = id;
         }
 
         public T Resource { get; }
-
-        public Guid Id { get; }
 
         public int GetNumReferences() => Volatile.Read(ref references);
 
