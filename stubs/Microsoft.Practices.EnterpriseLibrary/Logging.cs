@@ -1,5 +1,6 @@
 // Stand-in for Microsoft Enterprise Library's Logging block (no registry serves it): Logger writes
-// each entry, with its severity and categories, to the System.Diagnostics.Trace listeners.
+// each entry, with its severity and categories, to the System.Diagnostics.Trace listeners as the
+// TraceData of the entry itself, so a listener also sees its extended properties.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -15,6 +16,11 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
         public ICollection<string> Categories { get; set; } = new List<string>();
 
         public IDictionary<string, object> ExtendedProperties { get; set; } = new Dictionary<string, object>();
+
+        public override string ToString()
+        {
+            return Message;
+        }
     }
 
     public class LogWriter : IDisposable
@@ -24,7 +30,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.Logging
             string source = string.Join(",", entry.Categories);
             foreach (TraceListener listener in Trace.Listeners)
             {
-                listener.TraceEvent(new TraceEventCache(), source, entry.Severity, 0, entry.Message);
+                listener.TraceData(new TraceEventCache(), source, entry.Severity, 0, entry);
                 listener.Flush();
             }
         }

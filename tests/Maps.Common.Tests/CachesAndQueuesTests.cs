@@ -105,6 +105,10 @@ namespace Maps.Common.Tests
                 lock (Runs) Runs.Add(job.Id);
                 return job.FailuresLeft-- <= 0;
             }
+
+            public void SuspendWork() => Suspend();
+
+            public void ResumeWork() => Resume();
         }
 
         [Fact]
@@ -124,6 +128,15 @@ namespace Maps.Common.Tests
                 Assert.Equal(new[] { 1, 2, 2, 2, 3 }, worker.Runs);
                 Assert.Equal(new[] { 1, 2, 3 }, dequeued);
                 Assert.False(worker.IsReady());
+            }
+            using (var suspended = new Worker())
+            {
+                var job = new Job { Id = 4 };
+                suspended.SuspendWork();
+                suspended.EnqueueJob(job);
+                suspended.ResumeWork();
+                Assert.True(job.Finished.WaitOne(TimeSpan.FromSeconds(10)));
+                suspended.Stop();
             }
         }
 

@@ -63,11 +63,10 @@ namespace Maps.Common.Tests
                 var file = folder.File("scan.limg");
                 using (var source = Gradient(64, 48))
                 {
-                    var image = LargeStreamImage.CreateNew(file, 64, 48, RawImage.Encoding.UInteger, 8);
-                    for (int y = 0; y < 48; y += 16)
-                        for (int x = 0; x < 64; x += 32)
-                            image.SetImageData(x, y, ImageUtilities.CopySubImage(source, new Rectangle(x, y, 32, 16)));
-                    image.Close();
+                    using (var image = LargeStreamImage.CreateNew(file, 64, 48, RawImage.Encoding.UInteger, 8))
+                        for (int y = 0; y < 48; y += 16)
+                            for (int x = 0; x < 64; x += 32)
+                                image.SetImageData(x, y, ImageUtilities.CopySubImage(source, new Rectangle(x, y, 32, 16)));
 
                     var reopened = LargeStreamImage.CreateFrom(file);
                     Assert.Equal(64, reopened.Width);
@@ -101,6 +100,7 @@ namespace Maps.Common.Tests
             LargeImageTypeConversion.ToEncoding(typeof(int), out encoding, out bits);
             Assert.Equal(16, bits);
             Assert.Equal(typeof(int), LargeImageTypeConversion.ToPixelType(encoding, bits));
+            Assert.Equal(32, new LargeStreamImageFactory(new MemoryStream()).Create<uint>(new Size(4, 2)).GetImageData(0, 0, 4, 2).Descriptor.Bits);
             Assert.False(LargeImageTypeConversion.CanConvertToRawImage(PixelFormat.Format48bppRgb));
             Assert.Throws<NotSupportedException>(() => new LargeRawImageFactory().Create(new Size(2, 2), PixelFormat.Format64bppArgb));
 

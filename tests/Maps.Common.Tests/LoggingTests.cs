@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Maps.Common.Properties;
 using Maps.Common.Utils.LogHelper;
+using Microsoft.Practices.EnterpriseLibrary.Logging;
 using Xunit;
 
 namespace Maps.Common.Tests
@@ -13,9 +14,12 @@ namespace Maps.Common.Tests
         {
             public readonly List<string> Events = new List<string>();
 
-            public override void TraceEvent(TraceEventCache eventCache, string source, TraceEventType eventType, int id, string message)
+            public readonly List<LogEntry> Entries = new List<LogEntry>();
+
+            public override void TraceData(TraceEventCache eventCache, string source, TraceEventType eventType, int id, object data)
             {
-                lock (Events) Events.Add(eventType + "|" + source + "|" + message);
+                lock (Events) Events.Add(eventType + "|" + source + "|" + data);
+                lock (Entries) Entries.Add((LogEntry)data);
             }
 
             public override void Write(string message) { }
@@ -25,12 +29,17 @@ namespace Maps.Common.Tests
 
         private static List<string> Record(Action action)
         {
+            return RecordWith(action).Events;
+        }
+
+        private static Recorder RecordWith(Action action)
+        {
             var recorder = new Recorder();
             Trace.Listeners.Add(recorder);
             try
             {
                 action();
-                return recorder.Events;
+                return recorder;
             }
             finally
             {
@@ -57,8 +66,9 @@ namespace Maps.Common.Tests
         [Fact]
         public void LogHelperWritesUnderItsSeverityCategoryAndRejectsABlankOriginator()
         {
-            var events = Record(() => LogHelper.GetLogger("Stage").Write("moved", LogHelperSeverity.Verbose));
-            Assert.Contains("Verbose|Verbose|moved", events);
+            var recorder = RecordWith(() => LogHelper.GetLogger("Stage").Write("moved", LogHelperSeverity.Verbose));
+            Assert.Contains("Verbose|Verbose|moved", recorder.Events);
+            Assert.Equal("Stage", recorder.Entries[0].ExtendedProperties["originator"]);
             Assert.Throws<ArgumentNullException>(() => LogHelper.GetLogger(" "));
         }
     }

@@ -108,6 +108,15 @@ namespace Maps.Common.Tests
 
                 openCv.RotateImageKeepData(file, 90);
                 Assert.Equal(new Size(50, 100), openCv.GetImageSize(file));
+                using (var turned = new Mat())
+                using (var saved = Cv2.ImRead(file, ImreadModes.Unchanged))
+                {
+                    Cv2.Rotate(image, turned, RotateFlags.Rotate90Counterclockwise);
+                    Assert.Equal(0, Cv2.Norm(turned, saved, NormTypes.INF));
+                }
+
+                openCv.BloatImage(file, new Size(55, 103));
+                Assert.Equal(new Size(55, 103), openCv.GetImageSize(file));
 
                 openCv.ResizeImage(file, new System.Drawing.Size(20, 30));
                 Assert.Equal(new Size(20, 30), openCv.GetImageSize(file));

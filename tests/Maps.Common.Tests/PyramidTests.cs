@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Linq;
 using System.Threading;
 using Maps.Common.ImageAnalysis;
 using Maps.Common.LargeImage;
@@ -40,7 +41,7 @@ namespace Maps.Common.Tests
         [Fact]
         public void TheHistogramOfALargeImageCountsItsPixelValues()
         {
-            var image = new LargeRawImageFactory().Create(new Size(1030, 3), PixelFormat.Format8bppIndexed);
+            var image = new LargeRawImageFactory().Create(new Size(1030, 1024), PixelFormat.Format8bppIndexed);
             image.SetImageData(0, 0, LargeImageTests.Gradient(20, 3, 100));
             var histogram = new Histogram();
             var calculator = new LargeImageHistogramCalculator();
@@ -54,12 +55,12 @@ namespace Maps.Common.Tests
 
             Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
             Assert.Null(calculator.Exception);
-            Assert.Equal(1030 * 3, histogram.NumValues);
-            Assert.Equal(1030 * 3 - 60, histogram.Bins[0]);
+            Assert.Equal(1030 * 1024, histogram.NumValues);
+            Assert.Equal(1030 * 1024 - 60, histogram.Bins[0]);
             Assert.Equal(1, histogram.Bins[100]);
             Assert.Equal(2, histogram.Bins[120]);
-            Assert.Equal(1030 * 3 - 60, histogram.MaxValue);
-            Assert.NotEmpty(progress);
+            Assert.Equal(1030 * 1024 - 60, histogram.MaxValue);
+            Assert.Equal(100, progress.Last());
         }
 
         private class Item : Queue<string, Item>.IQueueItem

@@ -79,9 +79,9 @@ namespace Maps.Common.ImageAnalysis
                 int gridHeight = image.Height / tileSize.Height;
                 int gridWidth = image.Width / tileSize.Width;
 
-                // The +1 makes room for the partial column and row, so progress can stay below 100
-                // when the image divides evenly.
-                int cnt = (gridHeight + 1) * (gridWidth + 1);
+                // Every row counts one more step for its partial column; the bottom strip is a row
+                // only when there is one.
+                int cnt = (gridHeight + (image.Height % tileSize.Height > 0 ? 1 : 0)) * (gridWidth + 1);
 
                 int count = 0;
                 int j = 0;

@@ -149,15 +149,13 @@ namespace Maps.Common.LargeImage
                         pixelType = typeof( int );
                     }
 
-                    break;
-                case RawImage.Encoding.E_FLOAT:
-                    if ( bitDepth == 16 )
+                    if ( bitDepth == 32 )
                     {
                         pixelType = typeof( UInt32 );
                     }
 
                     break;
-                case RawImage.Encoding.E_TRUECOLOUR:
+                case RawImage.Encoding.E_FLOAT:
                     if ( bitDepth == 32 )
                     {
                         pixelType = typeof( float );
@@ -212,19 +210,19 @@ namespace Maps.Common.LargeImage
                 return;
             }
 
-            // Matches the reverse mapping in ToPixelType: UInt32 goes to E_FLOAT 16-bit and float
-            // goes to E_TRUECOLOUR 32-bit. Keep the two methods in step with each other.
+            // Matches the reverse mapping in ToPixelType: UInt32 goes to E_PACKED 32-bit and float
+            // goes to E_FLOAT 32-bit. Keep the two methods in step with each other.
             if ( pixelType == typeof( UInt32 ) )
             {
-                encoding = RawImage.Encoding.E_FLOAT;
-                bits = 16;
+                encoding = RawImage.Encoding.E_PACKED;
+                bits = 32;
 
                 return;
             }
 
             if ( pixelType == typeof( float ) )
             {
-                encoding = RawImage.Encoding.E_TRUECOLOUR;
+                encoding = RawImage.Encoding.E_FLOAT;
                 bits = 32;
 
                 return;

@@ -816,6 +816,9 @@ namespace Maps.Common.LargeImage
             if (disposed)
                 return;
 
+            if (disposing)
+                this.stream.Close();
+
             disposed = true;
         }
 

@@ -42,7 +42,14 @@ namespace Maps.Common.OpenCV
             // position, so all files must share that size.
             var color = Cv2.ImRead(imageFiles[0], ImreadModes.Color);
             var finalImage = new Mat(color.Height, color.Width, MatType.CV_8UC1);
-            finalImage.ForEachAsByte(MergeOperation);
+            int* position = stackalloc int[2];
+            for (position[0] = 0; position[0] < color.Height; position[0]++)
+            {
+                for (position[1] = 0; position[1] < color.Width; position[1]++)
+                {
+                    MergeOperation((byte*)finalImage.Ptr(position[0], position[1]), position);
+                }
+            }
             Cv2.ImWrite(outputPath, finalImage);
         }
 

@@ -95,7 +95,7 @@ namespace Maps.Common.OpenCV
 
                 // Rotation is about the image centre and the size is kept, so corners leave the
                 // frame and exposed areas become 0.
-                var center = new Point2f((float)oldW / 2, (float)oldH / 2);
+                var center = new Point2f((float)(oldW - 1) / 2, (float)(oldH - 1) / 2);
 
                 using (Mat affineTransform = Cv2.GetRotationMatrix2D(center, rotationDegrees, 1))
                 using (Mat rotatedImage = new Mat(new List<int> { oldH, oldW }, image.Type()))
@@ -116,7 +116,7 @@ namespace Maps.Common.OpenCV
                 int oldH = image.Height;
                 int oldW = image.Width;
 
-                var center = new Point2f((float)oldW / 2, (float)oldH / 2);
+                var center = new Point2f((float)(oldW - 1) / 2, (float)(oldH - 1) / 2);
 
                 using (Mat affineTransform = Cv2.GetRotationMatrix2D(center, rotationDegrees, 1))
                 {
@@ -133,8 +133,8 @@ namespace Maps.Common.OpenCV
 
                     // Moves the translation so the rotated centre lands at the centre of the
                     // larger canvas, keeping all content.
-                    double xOffset = (newWidth / 2d) - center.X;
-                    double yOffset = (newHeight / 2d) - center.Y;
+                    double xOffset = ((newWidth - 1) / 2d) - center.X;
+                    double yOffset = ((newHeight - 1) / 2d) - center.Y;
 
                     double xPos = affineTransform.At<double>(0, 2);
                     xPos += xOffset;
@@ -286,13 +286,12 @@ namespace Maps.Common.OpenCV
         {
             Mat src = Cv2.ImRead(imageFile, ImreadModes.Color);
             var srcSize = src.Size();
-            // Half the difference is padded on each side. An odd difference loses one pixel, so
-            // 100 padded to 105 gives 104.
+            // Half the difference is padded on the top and left; the bottom and right take the rest.
             var xOffset = (targetSize.Width - srcSize.Width) / 2;
             var yOffset = (targetSize.Height - srcSize.Height) / 2;
 
             Mat dst = new Mat(targetSize, src.Type());
-            Cv2.CopyMakeBorder(src, dst, yOffset, yOffset, xOffset, xOffset, BorderTypes.Constant, Scalar.Black);
+            Cv2.CopyMakeBorder(src, dst, yOffset, targetSize.Height - srcSize.Height - yOffset, xOffset, targetSize.Width - srcSize.Width - xOffset, BorderTypes.Constant, Scalar.Black);
 
             dst.SaveImage(imageFile);
         }

@@ -292,7 +292,7 @@ namespace Maps.Common.TcpConnection
                 client.BeginConnect(host, port, (r) => CallBackConnectMethod(r, endConnectionCt, cancelToken, out isConnectionSuccessful, out ie), client);              //will be ended when calling run
 
                 //Waiting for thread completion to either timeout or cancel...
-                Task.Delay(timeoutDuration, cancelToken).Wait(endConnectionCt.Token);
+                Task.Delay(timeoutDuration, endConnectionCt.Token).Wait(endConnectionCt.Token);
                 // Reached only when the full delay passed; an error reported by the callback is
                 // kept only on this path.
                 innerException = ie;

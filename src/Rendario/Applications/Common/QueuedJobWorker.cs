@@ -387,7 +387,15 @@ namespace Rendario.Applications.Common
 
                 suspended = false;
 
-                if (workerThreadState == WorkerThreadStateEnum.Sleeping)
+                if (workerThread == null && workerQueue.Count > 0)
+                {
+                    // Create and start the thread, as EnqueueJobs does when not suspended
+                    workerThreadState = WorkerThreadStateEnum.Running;
+                    workerThread = new BackgroundWorker();
+                    workerThread.DoWork += workerThread_DoWork;
+                    workerThread.RunWorkerAsync();
+                }
+                else if (workerThreadState == WorkerThreadStateEnum.Sleeping)
                 {
                     // Wake up the thread.
                     workerThreadState = WorkerThreadStateEnum.Running;
