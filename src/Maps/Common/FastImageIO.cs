@@ -261,9 +261,8 @@ namespace Maps.Common
                     pf = PixelFormats.Gray16;
                     break;
                 case System.Drawing.Imaging.PixelFormat.Format24bppRgb:
-                    // GDI+ stores 24 bit pixels as blue, green, red, while Rgb24 reads the same
-                    // bytes as red, green, blue.
-                    pf = PixelFormats.Rgb24;
+                    // GDI+ stores 24 bit pixels as blue, green, red, as Bgr24 reads them.
+                    pf = PixelFormats.Bgr24;
                     break;
                 case System.Drawing.Imaging.PixelFormat.Format32bppArgb:
                     pf = PixelFormats.Bgra32;

@@ -13,9 +13,10 @@ using Size = System.Drawing.Size;
 namespace Maps.Common.Pyramid
 {
     /// <summary>
-    /// A large image kept as a pyramid of tiles by an <see cref="ITileImageProvider"/>. Level 0
-    /// holds the image at full size; each level below halves the one above, down to the level
-    /// where the whole image fits in one tile. Image pixel (0, 0) lies at <c>origin</c> of level 0.
+    /// A large image kept as a pyramid of tiles by an <see cref="ITileImageProvider"/>, numbered
+    /// as the providers number them: level 0 is the level where the whole image fits in one tile,
+    /// each level above doubles the one below, and the highest level holds the image at full size.
+    /// Image pixel (0, 0) lies at <c>origin</c> of the full-size level.
     /// </summary>
     public class ImagePyramid : IDisposable
     {
@@ -29,7 +30,7 @@ namespace Maps.Common.Pyramid
 
         private readonly ITileImageProvider tileImageProvider;
         private readonly Point origin;
-        private readonly int lowestLevel;
+        private readonly int fullSizeLevel;
         private bool disposed;
 
         /// <summary>What a definition file holds.</summary>
@@ -51,7 +52,7 @@ namespace Maps.Common.Pyramid
             {
                 halvings++;
             }
-            lowestLevel = -halvings;
+            fullSizeLevel = halvings;
         }
 
         public Size TileSize { get; }
@@ -98,16 +99,16 @@ namespace Maps.Common.Pyramid
             });
         }
 
-        /// <summary>The region of the image at full size, composed from the level-0 tiles.</summary>
+        /// <summary>The region of the image at full size, composed from the full-size level's tiles.</summary>
         public System.Drawing.Image ReadImage(Rectangle rect)
         {
-            return ReadLevel(0, Offset(rect));
+            return ReadLevel(fullSizeLevel, Offset(rect));
         }
 
         /// <summary>The region as a WPF image.</summary>
         public BitmapSource CopyRect(Rectangle rect)
         {
-            using (var bitmap = ReadLevel(0, Offset(rect)))
+            using (var bitmap = ReadLevel(fullSizeLevel, Offset(rect)))
             {
                 return ImageUtilities.GetBitmapSource(bitmap);
             }
@@ -119,14 +120,14 @@ namespace Maps.Common.Pyramid
         /// </summary>
         public System.Drawing.Image Paint(Rectangle rect, Size size)
         {
-            int level = 0;
-            while (level > lowestLevel && rect.Width >> (1 - level) >= size.Width && rect.Height >> (1 - level) >= size.Height)
+            int halvings = 0;
+            while (halvings < fullSizeLevel && rect.Width >> (halvings + 1) >= size.Width && rect.Height >> (halvings + 1) >= size.Height)
             {
-                level--;
+                halvings++;
             }
             var area = Offset(rect);
-            var levelArea = Rectangle.FromLTRB(area.Left >> -level, area.Top >> -level, (area.Right + (1 << -level) - 1) >> -level, (area.Bottom + (1 << -level) - 1) >> -level);
-            var region = ReadLevel(level, levelArea);
+            var levelArea = Rectangle.FromLTRB(area.Left >> halvings, area.Top >> halvings, (area.Right + (1 << halvings) - 1) >> halvings, (area.Bottom + (1 << halvings) - 1) >> halvings);
+            var region = ReadLevel(fullSizeLevel - halvings, levelArea);
             if (region.Size == size)
             {
                 return region;
@@ -138,8 +139,9 @@ namespace Maps.Common.Pyramid
         }
 
         /// <summary>
-        /// Draws the image into the region, saves the level-0 tiles it covers through the provider
-        /// and refreshes the tiles of the coarser levels above them.
+        /// Draws the image into the region, saves the full-size tiles it covers through the provider
+        /// and refreshes the tiles of the coarser levels below them. Each tile is the provider's
+        /// own, drawn under a lock on it and saved as that instance.
         /// </summary>
         public void DrawImage(BitmapSource image, Rectangle destRect)
         {
@@ -150,25 +152,16 @@ namespace Maps.Common.Pyramid
             ForEachTile(dest, (column, row, tileRect) =>
             {
                 var overlap = Rectangle.Intersect(dest, tileRect);
-                using (var tile = tileImageProvider.GetImageCopy(0, column, row))
+                DrawIntoTile(fullSizeLevel, column, row, data =>
                 {
-                    var data = tile.LockBits(new Rectangle(Point.Empty, tile.Size), ImageLockMode.ReadWrite, tile.PixelFormat);
-                    try
-                    {
-                        int offset = (overlap.Y - tileRect.Y) * data.Stride + (overlap.X - tileRect.X) * bytesPerPixel;
-                        source.CopyPixels(new Int32Rect(overlap.X - dest.X, overlap.Y - dest.Y, overlap.Width, overlap.Height),
-                            data.Scan0 + offset, data.Stride * data.Height - offset, data.Stride);
-                    }
-                    finally
-                    {
-                        tile.UnlockBits(data);
-                    }
-                    tileImageProvider.SaveImage(tile, 0, column, row);
-                }
+                    int offset = (overlap.Y - tileRect.Y) * data.Stride + (overlap.X - tileRect.X) * bytesPerPixel;
+                    source.CopyPixels(new Int32Rect(overlap.X - dest.X, overlap.Y - dest.Y, overlap.Width, overlap.Height),
+                        data.Scan0 + offset, data.Stride * data.Height - offset, data.Stride);
+                });
             });
 
             var changed = dest;
-            for (int level = -1; level >= lowestLevel; level--)
+            for (int level = fullSizeLevel - 1; level >= 0; level--)
             {
                 changed = Rectangle.FromLTRB(changed.Left / 2, changed.Top / 2, (changed.Right + 1) / 2, (changed.Bottom + 1) / 2);
                 int finerLevel = level + 1;
@@ -187,12 +180,29 @@ namespace Maps.Common.Pyramid
                         {
                             block.UnlockBits(data);
                         }
-                        using (var tile = ImageUtilities.GetBitmap(halved))
-                        {
-                            tileImageProvider.SaveImage(tile, level, column, row);
-                        }
+                        DrawIntoTile(level, column, row, data => halved.CopyPixels(Int32Rect.Empty, data.Scan0, data.Stride * data.Height, data.Stride));
                     }
                 });
+            }
+        }
+
+        private void DrawIntoTile(int level, int column, int row, Action<BitmapData> draw)
+        {
+            using (var reference = tileImageProvider.GetImage(level, column, row))
+            {
+                lock (reference.Resource)
+                {
+                    var data = reference.Resource.LockBits(new Rectangle(Point.Empty, reference.Resource.Size), ImageLockMode.ReadWrite, reference.Resource.PixelFormat);
+                    try
+                    {
+                        draw(data);
+                    }
+                    finally
+                    {
+                        reference.Resource.UnlockBits(data);
+                    }
+                }
+                tileImageProvider.SaveImage(reference.Resource, level, column, row);
             }
         }
 

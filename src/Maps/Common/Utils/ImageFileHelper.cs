@@ -133,9 +133,9 @@ namespace Maps.Common.Utils
             {
                 if (this.currentSeries != value)
                 {
-                    // Only bioformats files and Alrinor matrices may change series here. Any other
-                    // mode throws, even before the range is checked.
-                    if (this.importerMode != ImporterMode.Bioformats && this.importerMode != ImporterMode.AlrinorMatrix)
+                    // Only bioformats files and Alrinor and Zenveto matrices may change series here. Any
+                    // other mode throws, even before the range is checked.
+                    if (this.importerMode != ImporterMode.Bioformats && this.importerMode != ImporterMode.AlrinorMatrix && this.importerMode != ImporterMode.ZenvetoMatrix)
                     {
                         throw new NotSupportedException("Cannot change series number on non-bioformat or matrix file.");
                     }

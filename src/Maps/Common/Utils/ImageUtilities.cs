@@ -155,11 +155,13 @@ namespace Maps.Common.Utils
             format = UndefinedPixelFormat;
             try
             {
-                var decoder = BitmapDecoder.Create(new Uri(System.IO.Path.GetFullPath(path)), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-                var frame = decoder.Frames[0];
-                width = frame.PixelWidth;
-                height = frame.PixelHeight;
-                format = frame.Format;
+                using (var stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.Read))
+                {
+                    var frame = BitmapDecoder.Create(stream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default).Frames[0];
+                    width = frame.PixelWidth;
+                    height = frame.PixelHeight;
+                    format = frame.Format;
+                }
                 return true;
             }
             catch (Exception)
@@ -359,7 +361,7 @@ namespace Maps.Common.Utils
         {
             switch (format)
             {
-                case System.Drawing.Imaging.PixelFormat.Format8bppIndexed: return PixelFormats.Indexed8;
+                case System.Drawing.Imaging.PixelFormat.Format8bppIndexed: return PixelFormats.Gray8;
                 case System.Drawing.Imaging.PixelFormat.Format16bppGrayScale: return PixelFormats.Gray16;
                 case System.Drawing.Imaging.PixelFormat.Format24bppRgb: return PixelFormats.Bgr24;
                 case System.Drawing.Imaging.PixelFormat.Format32bppRgb: return PixelFormats.Bgr32;

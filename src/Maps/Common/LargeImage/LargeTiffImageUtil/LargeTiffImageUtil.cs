@@ -64,10 +64,10 @@ namespace Maps.Common.LargeImage.LargeTiffImageUtil
         public TiffStripEnumerator(Tiff image)
         {
             this.image = image;
-            // Bytes per pixel assume one sample per pixel, since only BitsPerSample is used.
-            StrideX = image.BitsPerSample() / 8;
+            // Bytes per pixel: every sample of the pixel.
+            StrideX = image.SamplesPerPixel() * image.BitsPerSample() / 8;
             // Row stride of a strip buffer is the full image width in bytes.
-            StrideY = image.Width() * ((image.BitsPerSample() + 7) / 8);
+            StrideY = image.Width() * image.SamplesPerPixel() * ((image.BitsPerSample() + 7) / 8);
             // TiffStrip objects are read-write
 
             SizeInBytes = image.StripSize();

@@ -18,10 +18,10 @@ namespace Maps.Common.LargeImage.LargeTiffImageUtil
         public TiffTileEnumerator(Tiff image)
         {
             this.image = image;
-            // Bytes per pixel assume one sample per pixel, since only BitsPerSample is used.
-            StrideX = image.BitsPerSample() / 8;
+            // Bytes per pixel: every sample of the pixel.
+            StrideX = image.SamplesPerPixel() * image.BitsPerSample() / 8;
             // Row stride of a tile buffer is the tile width, not the image width.
-            StrideY = image.TileWidth() * ((image.BitsPerSample() + 7) / 8);
+            StrideY = image.TileWidth() * image.SamplesPerPixel() * ((image.BitsPerSample() + 7) / 8);
             SizeInBytes = image.TileSize();
         }
 
