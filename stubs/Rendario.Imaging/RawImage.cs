@@ -16,7 +16,6 @@ namespace Rendario.Imaging
             UInteger,
             E_PACKED = UInteger,
             Unsigned = UInteger,
-            UnSigned = UInteger,
             UNSIGNED_INTEGER = UInteger,
             Raw = UInteger,
 

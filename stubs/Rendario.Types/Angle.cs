@@ -18,7 +18,5 @@ namespace Rendario.Types
         public static Angle operator +(Angle a, Angle b) => new Angle(a.radians + b.radians, AngleUnit.Radians);
 
         public static Angle operator -(Angle a, Angle b) => new Angle(a.radians - b.radians, AngleUnit.Radians);
-
-        public override string ToString() => GetValue(AngleUnit.Degrees) + "°";
     }
 }

@@ -45,13 +45,7 @@ namespace Rendario.Types
     {
         public RectangleLength(PointLength location, SizeLength size)
         {
-            Location = location;
-            Size = size;
         }
-
-        public PointLength Location { get; }
-
-        public SizeLength Size { get; }
     }
 
     /// <summary>RawValue is in percent: 50 is a half.</summary>

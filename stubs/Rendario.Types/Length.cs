@@ -34,8 +34,6 @@ namespace Rendario.Types
 
         public static Length operator -(Length a) => new Length(-a.RawValue);
 
-        public static Length operator *(Length a, double factor) => new Length(a.RawValue * factor);
-
         public static Length operator /(Length a, double divisor) => new Length(a.RawValue / divisor);
 
         public static bool operator <(Length a, Length b) => a.RawValue < b.RawValue;
@@ -59,7 +57,5 @@ namespace Rendario.Types
             }
             return GetValue(unit).ToString(format, CultureInfo.CurrentCulture) + " " + unit.Symbol;
         }
-
-        public override string ToString() => ToString("G");
     }
 }

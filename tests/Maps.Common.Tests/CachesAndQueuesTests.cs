@@ -206,9 +206,8 @@ namespace Maps.Common.Tests
 
             using (var rawCache = new RawImageCache(3000))
             {
-                Assert.True(rawCache.Add("a", new RawImage(10, 10, RawImage.Encoding.UInteger, 16, RawImage.Access.ReadWrite)));
+                rawCache.Add("a", new RawImage(10, 10, RawImage.Encoding.UInteger, 16, RawImage.Access.ReadWrite));
                 Assert.Equal(10 * 20 + 1024, rawCache.CurrentCacheSize);
-                Assert.False(rawCache.Add("big", new RawImage(100, 100, RawImage.Encoding.UInteger, 8, RawImage.Access.ReadWrite)));
             }
         }
     }

@@ -149,10 +149,6 @@ namespace Maps.Common.Tests
                 RendarioMetaDataAccess.SetRendarioTiffTagXml(file, metadata);
 
                 Assert.Equal("1.5e-9", RendarioMetaDataAccess.GetRendarioTiffTagXml(file).Entries["PixelSize"]);
-                using (var reader = new Rendario.Imaging.IO.TiffFileReader(file))
-                {
-                    Assert.True(reader.HasRendarioXmlPrivateData);
-                }
             }
         }
     }

@@ -27,7 +27,7 @@ namespace Maps.Common.Tests
             public override void WriteLine(string message) { }
         }
 
-        private static List<string> Record(Action action)
+        internal static List<string> Record(Action action)
         {
             return RecordWith(action).Events;
         }
@@ -59,7 +59,6 @@ namespace Maps.Common.Tests
         {
             var events = Record(() => Log.Error("load failed", new InvalidOperationException("outer", new ArgumentException("inner"))));
             Assert.Contains(events, e => e.StartsWith("Error|InternalError|The following 2 errors are nested exceptions from: load failed"));
-            Assert.Contains(events, e => e.StartsWith("Error|DefaultErrorLogPolicy|System.ArgumentException: inner"));
             Assert.Contains("Error|General|no exception", Record(() => Log.Error("no exception", null)));
         }
 

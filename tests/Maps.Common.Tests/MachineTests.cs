@@ -30,11 +30,13 @@ namespace Maps.Common.Tests
         [Fact]
         public void SystemInfoAnswersWithItsFallbackWhereWmiIsMissing()
         {
-            Assert.False(string.IsNullOrEmpty(SystemInfo.GetOSFriendlyName()));
-            var memory = SystemInfo.GetPhysicalMemoryFormatted();
-            Assert.True(memory == "Unknown" || memory.EndsWith(" GB"));
-            var paging = SystemInfo.GetPagingFileSizeFormatted();
-            Assert.True(paging == "Unknown" || paging.EndsWith(" GB"));
+            var events = LoggingTests.Record(() =>
+            {
+                Assert.Equal("Unknown", SystemInfo.GetOSFriendlyName());
+                Assert.Equal("Unknown", SystemInfo.GetPhysicalMemoryFormatted());
+                Assert.Equal("Unknown", SystemInfo.GetPagingFileSizeFormatted());
+            });
+            Assert.Contains(events, e => e.StartsWith("Warning|General|Cannot get Win32_PhysicalMemory"));
         }
     }
 }

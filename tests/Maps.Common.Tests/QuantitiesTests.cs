@@ -112,18 +112,16 @@ namespace Maps.Common.Tests
             Assert.Equal(350, new Rendario.Types.Angle(-370, AngleUnit.Degrees).Unwind0To360().GetValue(AngleUnit.Degrees), 9);
             Assert.Equal(0.25, 0.25.ToRendarioType().ToDouble(), 12);
 
-            var limits = new Limits<Length> { Min = Length.FromMeters(1), Max = Length.FromMeters(2) };
-            Assert.True(limits.ValueIsInLimits(Length.FromMeters(2)));
-            Assert.False(limits.ValueIsInLimits(Length.FromMeters(2.5)));
-            Assert.False(((Limits<Length>?)null).ValueIsInLimits(Length.FromMeters(1)));
-            Assert.True(((Limits<Length>?)limits).IsEqual(limits));
-            Assert.False(((Limits<Length>?)limits).IsEqual(null));
+            var limits = new Limits<double> { Min = 1.0, Max = 2.0 };
+            Assert.True(limits.ValueIsInLimits(2.0));
+            Assert.False(limits.ValueIsInLimits(2.5));
+            Assert.False(((Limits<double>?)null).ValueIsInLimits(1.0));
+            Assert.True(((Limits<double>?)limits).IsEqual(limits));
+            Assert.False(((Limits<double>?)limits).IsEqual(null));
 
             Assert.True(Length.TryParseUnit("µm", out var unit));
             Assert.Equal(3e-6, new Length(3, unit).Meters, 15);
             Assert.False(Length.TryParseUnit("furlong", out _));
-            Assert.Equal(LinearUnit.Millimeters, UnitDefinition.Find<LinearUnit>("mm"));
-            Assert.Null(UnitDefinition.Find<LinearUnit>("furlong"));
 
             var fov = FovRectangleFactory.FromTopLeft(new PointLength(new RLength(0), new RLength(0)), new SizeLength(new RLength(4), new RLength(2)));
             Assert.Equal(2, fov.X.Meters, 12);

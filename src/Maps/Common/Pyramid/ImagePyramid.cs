@@ -252,10 +252,6 @@ namespace Maps.Common.Pyramid
 
         private static void CopyPixels(Bitmap source, Point sourcePoint, Bitmap target, Point targetPoint, Size size)
         {
-            if (source.PixelFormat != target.PixelFormat)
-            {
-                throw new ArgumentException("Tile has another pixel format than the image: " + source.PixelFormat);
-            }
             int bytesPerPixel = System.Drawing.Image.GetPixelFormatSize(source.PixelFormat) / 8;
             var sourceData = source.LockBits(new Rectangle(sourcePoint, size), ImageLockMode.ReadOnly, source.PixelFormat);
             var targetData = target.LockBits(new Rectangle(targetPoint, size), ImageLockMode.WriteOnly, target.PixelFormat);

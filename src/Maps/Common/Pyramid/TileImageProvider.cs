@@ -10,7 +10,6 @@ using Maps.Common.Utils;
 using Maps.Common.Various;
 using Maps.Common.Utils.Logging;
 
-
 namespace Maps.Common.Pyramid
 
 

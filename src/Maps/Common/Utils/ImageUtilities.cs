@@ -36,16 +36,6 @@ namespace Maps.Common.Utils
         {
             var src = source.Descriptor;
             var dst = destination.Descriptor;
-            if (src.StrideX != dst.StrideX)
-            {
-                throw new ArgumentException("Source and destination have different pixel sizes.");
-            }
-            if (area.X < 0 || area.Y < 0 || area.Right > src.Width || area.Bottom > src.Height
-                || area.Width > dst.Width || area.Height > dst.Height)
-            {
-                throw new ArgumentOutOfRangeException(nameof(area));
-            }
-
             var reader = source.GetReadAccess<byte>();
             var writer = destination.GetWriteAccess<byte>();
             var row = new byte[area.Width * src.StrideX];
@@ -55,7 +45,7 @@ namespace Maps.Common.Utils
                 Marshal.Copy(row, 0, writer.Ptr(dst.Offset + y * dst.StrideY), row.Length);
             }
         }
-    
+
         /// <summary>
         /// Copies the area of the source to the top-left corner of the buffer, row by row; the
         /// buffer's rows must hold the area's pixels in the source's pixel size.
@@ -64,12 +54,6 @@ namespace Maps.Common.Utils
         {
             var src = source.Descriptor;
             int rowLength = area.Width * src.StrideX;
-            if (area.X < 0 || area.Y < 0 || area.Right > src.Width || area.Bottom > src.Height
-                || area.Height > destination.Height || rowLength > destination.Stride)
-            {
-                throw new ArgumentOutOfRangeException(nameof(area));
-            }
-
             var reader = source.GetReadAccess<byte>();
             var row = new byte[rowLength];
             for (int y = 0; y < area.Height; ++y)

@@ -556,9 +556,13 @@ namespace Maps.Common.Various
 				if(imageCache.IsInvalid(fullPath))
 				{
 					if (invalidOk)
+					{
 						QueueLoad(level, column, row);
+					}
 					else
+					{
 						imageCache.Remove(fullPath);
+					}
 				}
 				reference = imageCache.Get(fullPath);
 			}

@@ -7,15 +7,14 @@ namespace Rendario.Applications.Perseus.Base.Types
     /// An angle, held in radians.
     /// </summary>
     [DataContract]
-    public struct Angle : IComparable<Angle>, IEquatable<Angle>
+    public struct Angle
     {
         /// <summary>
-        /// Degree and Degrees, Radian and Radians name the same unit.
+        /// Degree and Degrees name the same unit.
         /// </summary>
         public enum AngleUnit
         {
             Radians,
-            Radian = Radians,
             Degrees,
             Degree = Degrees
         }
@@ -38,19 +37,7 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Angle FromDegrees(double degrees) => new Angle(degrees, AngleUnit.Degrees);
 
-        public static Angle operator +(Angle a, Angle b) => FromRadians(a.radians + b.radians);
-
-        public static Angle operator -(Angle a, Angle b) => FromRadians(a.radians - b.radians);
-
-        public static bool operator ==(Angle a, Angle b) => a.radians == b.radians;
-
-        public static bool operator !=(Angle a, Angle b) => a.radians != b.radians;
-
-        public int CompareTo(Angle other) => radians.CompareTo(other.radians);
-
-        public bool Equals(Angle other) => radians.Equals(other.radians);
-
-        public override bool Equals(object obj) => obj is Angle other && Equals(other);
+        public override bool Equals(object obj) => obj is Angle other && radians.Equals(other.radians);
 
         public override int GetHashCode() => radians.GetHashCode();
 

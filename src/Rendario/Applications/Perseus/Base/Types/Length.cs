@@ -7,7 +7,7 @@ namespace Rendario.Applications.Perseus.Base.Types
     /// A length, held in meters.
     /// </summary>
     [DataContract]
-    public struct Length : IComparable, IComparable<Length>, IEquatable<Length>
+    public struct Length
     {
         /// <summary>
         /// Meter and Meters, Micrometer and Micrometers name the same unit.
@@ -17,11 +17,9 @@ namespace Rendario.Applications.Perseus.Base.Types
             Meters,
             Meter = Meters,
             Millimeters,
-            Millimeter = Millimeters,
             Micrometers,
             Micrometer = Micrometers,
-            Nanometers,
-            Nanometer = Nanometers
+            Nanometers
         }
 
         [DataMember]
@@ -31,8 +29,6 @@ namespace Rendario.Applications.Perseus.Base.Types
         {
             meters = value * MetersPer(unit);
         }
-
-        public static Length Empty => new Length();
 
         public double Meters => meters;
 
@@ -71,33 +67,11 @@ namespace Rendario.Applications.Perseus.Base.Types
 
         public static Length operator -(Length a, Length b) => FromMeters(a.meters - b.meters);
 
-        public static Length operator -(Length a) => FromMeters(-a.meters);
-
-        public static Length operator *(Length a, double factor) => FromMeters(a.meters * factor);
-
         public static Length operator *(double factor, Length a) => FromMeters(a.meters * factor);
 
         public static Length operator /(Length a, double divisor) => FromMeters(a.meters / divisor);
 
-        public static bool operator ==(Length a, Length b) => a.meters == b.meters;
-
-        public static bool operator !=(Length a, Length b) => a.meters != b.meters;
-
-        public static bool operator <(Length a, Length b) => a.meters < b.meters;
-
-        public static bool operator >(Length a, Length b) => a.meters > b.meters;
-
-        public static bool operator <=(Length a, Length b) => a.meters <= b.meters;
-
-        public static bool operator >=(Length a, Length b) => a.meters >= b.meters;
-
-        public int CompareTo(Length other) => meters.CompareTo(other.meters);
-
-        public int CompareTo(object obj) => CompareTo((Length)obj);
-
-        public bool Equals(Length other) => meters.Equals(other.meters);
-
-        public override bool Equals(object obj) => obj is Length other && Equals(other);
+        public override bool Equals(object obj) => obj is Length other && meters.Equals(other.meters);
 
         public override int GetHashCode() => meters.GetHashCode();
 
