@@ -205,8 +205,7 @@ namespace Maps.Common.Utils
             var data = image.LockBits(new Rectangle(0, 0, image.Width, image.Height), ImageLockMode.ReadOnly, image.PixelFormat);
             try
             {
-                var palette = image.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed ? ConvertPalette(image.Palette) : null;
-                var result = BitmapSource.Create(image.Width, image.Height, 96, 96, format, palette, data.Scan0, data.Stride * image.Height, data.Stride);
+                var result = BitmapSource.Create(image.Width, image.Height, 96, 96, format, null, data.Scan0, data.Stride * image.Height, data.Stride);
                 result.Freeze();
                 return result;
             }
