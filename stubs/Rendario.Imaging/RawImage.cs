@@ -37,15 +37,15 @@ namespace Rendario.Imaging
             E_FALSECOLOUR = BGR,
 
             /// <summary>Bytes blue, green, red, alpha or unused.</summary>
-            RGBX,
-            Bgra = RGBX,
-            E_RGBx = RGBX,
+            BGRX,
+            Bgra = BGRX,
+            E_RGBx = BGRX,
 
             /// <summary>Bytes red, green, blue, alpha or unused.</summary>
-            BGRX,
-            RGBA = BGRX,
-            UNSIGNED_RGBA = BGRX,
-            Ptg = BGRX,
+            RGBX,
+            RGBA = RGBX,
+            UNSIGNED_RGBA = RGBX,
+            Ptg = RGBX,
 
             /// <summary>Bytes red, green, blue, alpha with premultiplied colour.</summary>
             RGBAPre

@@ -3,10 +3,12 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Maps.Common.ImageAnalysis;
 using Maps.Common.LargeImage;
 using Maps.Common.Pyramid;
+using Rendario.Imaging;
 using Xunit;
 
 namespace Maps.Common.Tests
@@ -61,6 +63,36 @@ namespace Maps.Common.Tests
             Assert.Equal(2, histogram.Bins[120]);
             Assert.Equal(1030 * 1024 - 60, histogram.MaxValue);
             Assert.Equal(100, progress.Last());
+        }
+
+        private static LargeImageHistogramCalculator Calculate(ILargeImage image, Histogram histogram)
+        {
+            var calculator = new LargeImageHistogramCalculator();
+            calculator.Initialize(image, histogram);
+            var done = new ManualResetEventSlim();
+            calculator.Finished += (s, e) => done.Set();
+            calculator.Run();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            return calculator;
+        }
+
+        [Fact]
+        public void TheHistogramSkipsValuesOutsideItsRangeAndWeighsEachColourChannel()
+        {
+            var gray = new LargeRawImageFactory().Create(new Size(20, 3), PixelFormat.Format8bppIndexed);
+            gray.SetImageData(0, 0, LargeImageTests.Gradient(20, 3, 100));
+            var histogram = new Histogram { MaxPixelIntensity = 119 };
+            Assert.Null(Calculate(gray, histogram).Exception);
+            Assert.Equal(60 - 30, histogram.NumValues);
+
+            // One red pixel of a GDI+ ARGB image, bytes blue, green, red, alpha: luma 0.299 * 255.
+            var colour = new LargeRawImageFactory().Create(new Size(1, 1), PixelFormat.Format32bppArgb);
+            var red = new RawImage(1, 1, RawImage.Encoding.Bgra, 32, RawImage.Access.ReadWrite);
+            Marshal.Copy(new byte[] { 0, 0, 255, 255 }, 0, red.GetWriteAccess<byte>().Ptr(), 4);
+            colour.SetImageData(0, 0, red);
+            histogram = new Histogram();
+            Assert.Null(Calculate(colour, histogram).Exception);
+            Assert.Equal(1, histogram.Bins[76]);
         }
 
         private class Item : Queue<string, Item>.IQueueItem

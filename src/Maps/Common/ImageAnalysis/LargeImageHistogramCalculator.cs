@@ -190,6 +190,10 @@ namespace Maps.Common.ImageAnalysis
                         }
                         // Example: range 0..255 with 256 bins maps value 128 to bin 128. With 64
                         // bins it maps to 128/255*63, rounded to 32.
+                        if (value < rangeMinBin || value > histogram.MaxPixelIntensity)
+                        {
+                            continue;
+                        }
                         value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
                         tmpBins[value]++;
                     }
@@ -217,6 +221,10 @@ namespace Maps.Common.ImageAnalysis
                         {
                             dataMax = value;
                         }
+                        if (value < rangeMinBin || value > histogram.MaxPixelIntensity)
+                        {
+                            continue;
+                        }
                         value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
                         tmpBins[value]++;
                     }
@@ -228,12 +236,12 @@ namespace Maps.Common.ImageAnalysis
                     (rawImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.RGBX) ||
                     (rawImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.BGR))
             {
-                // Defaults describe 4-byte pixels with red first. The branches below change the
+                // Defaults describe 4-byte pixels with blue first. The branches below change the
                 // stride and channel order for the other encodings.
-                int pixelOffset = 4, blueOffset = 2, greenOffset = 1, redOffset = 0;
+                int pixelOffset = 4, blueOffset = 0, greenOffset = 1, redOffset = 2;
                 if (rawImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.RGB)
                 {
-                    pixelOffset = 3;
+                    pixelOffset = 3; blueOffset = 2; redOffset = 0;
                 }
                 else if (rawImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.BGR)
                 {
@@ -241,7 +249,7 @@ namespace Maps.Common.ImageAnalysis
                 }
                 else if (rawImage.Descriptor.Encoding == Rendario.Imaging.RawImage.Encoding.RGBX)
                 {
-                    blueOffset = 0; greenOffset = 1; redOffset = 2;
+                    blueOffset = 2; greenOffset = 1; redOffset = 0;
                 }
                 int ImageWidth = pixelOffset * rawImage.Descriptor.Width;
                 RawImage.ReadAccessor<Color> accessor = rawImage.GetReadAccess<Color>();
@@ -265,6 +273,10 @@ namespace Maps.Common.ImageAnalysis
                         if (value > dataMax)
                         {
                             dataMax = value;
+                        }
+                        if (value < rangeMinBin || value > histogram.MaxPixelIntensity)
+                        {
+                            continue;
                         }
                         value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
                         tmpBins[value]++;

@@ -124,7 +124,7 @@ namespace Maps.Common.Utils
                 case RawImage.Encoding.BGR when descriptor.Bits == 24: return PixelFormats.Bgr24;
                 case RawImage.Encoding.BGR when descriptor.Bits == 32: return PixelFormats.Bgr32;
                 case RawImage.Encoding.RGB when descriptor.Bits == 24: return PixelFormats.Rgb24;
-                case RawImage.Encoding.RGBX when descriptor.Bits == 32: return PixelFormats.Bgra32;
+                case RawImage.Encoding.BGRX when descriptor.Bits == 32: return PixelFormats.Bgra32;
                 default: throw new NotSupportedException("No WPF pixel format for " + descriptor.Encoding + " " + descriptor.Bits);
             }
         }
