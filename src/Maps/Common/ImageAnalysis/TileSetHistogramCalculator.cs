@@ -168,7 +168,7 @@ namespace Maps.Common.ImageAnalysis
                 if (!this.Worker.DequeueTile(projectLocation, this.ChannelGuid, column, row, imagePath))
                 {
                     // Since we didn't find it waiting in the queue (at least its location), we need to tell the histogram to remove the old stats because they are now invalid. 
-                    try { this.RemoveImage(imagePath); }
+                    try { this.RemoveImage(System.IO.Path.Combine(projectLocation, imagePath)); }
                     catch (Exception e) { Properties.Log.Error("Exception thrown during histogram calculation for " + imagePath, e); }
 
                     this.OnHistogramChanged(HistogramChangeReason.Reset);
@@ -193,7 +193,7 @@ namespace Maps.Common.ImageAnalysis
                 if (oldImagePath != null && oldImagePath.Length > 0 && !this.Worker.DequeueTile(projectLocation, this.ChannelGuid, column, row, oldImagePath))
                 {
                     // Since we didn't find it waiting in the queue (at least its location), we need to tell the histogram to remove the old stats because they are now invalid. 
-                    try { this.RemoveImage(oldImagePath); }
+                    try { this.RemoveImage(System.IO.Path.Combine(projectLocation, oldImagePath)); }
                     catch (Exception e) { Properties.Log.Error("Exception thrown during histogram calculation for " + oldImagePath, e); }
                 }
 
@@ -244,7 +244,7 @@ namespace Maps.Common.ImageAnalysis
         {
             if (e.ChannelGuid == this.ChannelGuid)
             {
-                try { this.AddImage(e.ImagePath); }
+                try { this.AddImage(System.IO.Path.Combine(projectLocation, e.ImagePath)); }
                 catch (AccessViolationException av) { Properties.Log.Error("Exception thrown during histogram calculation for " + e.ImagePath, av); }
                 this.OnHistogramChanged(HistogramChangeReason.Acquisition);
             }
