@@ -287,6 +287,7 @@ namespace Maps.Common.LargeImage
                     var subImage = GetImageData(area);
 
                     largeStreamImage.SetImageData(startX, startY, subImage);
+                    subImage.Dispose();
                 }
             }
 
@@ -586,9 +587,12 @@ namespace Maps.Common.LargeImage
             var height = (width * Height) / (Width);
             using (var bmp = pyramid.Paint(new Rectangle(0, 0, Width, Height), new Size(width, height)) as Bitmap)
             {
-                // The RawImage is built before the bitmap is disposed at the end of the using
+                // The RawImage is copied before the bitmap is disposed at the end of the using
                 // block.
-                return new RawImage(bmp);
+                using (var ri = new RawImage(bmp))
+                {
+                    return ri.Clone(RawImage.Access.ReadWrite);
+                }
             }
         }
         
