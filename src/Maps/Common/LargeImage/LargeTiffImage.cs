@@ -39,8 +39,7 @@ namespace Maps.Common.LargeImage
         //Caching
         private System.Windows.Media.PixelFormat cachePixelFormat;
         /// <summary>
-        /// Only set by the creating constructor; a wrapped Tiff keeps false and is walked as
-        /// strips.
+        /// Set by the creating constructor, or read back from the file when wrapping a Tiff.
         /// </summary>
         private readonly bool isTiled;
 
@@ -67,6 +66,7 @@ namespace Maps.Common.LargeImage
             // SetImage reads width, height and pixel format back from the file, so a Tiff that
             // does not map to a RawImage encoding fails here.
             SetImage(underlyingImage);
+            isTiled = underlyingImage.IsTiled();
             IsWrapper = true;
         }
 
