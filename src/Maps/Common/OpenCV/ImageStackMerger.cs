@@ -51,6 +51,18 @@ namespace Maps.Common.OpenCV
                 }
             }
             Cv2.ImWrite(outputPath, finalImage);
+
+            finalImage.Dispose();
+            color.Dispose();
+            foreach (var image in images)
+            {
+                image.Dispose();
+            }
+
+            foreach (var edgeImage in edgeImages)
+            {
+                edgeImage.Dispose();
+            }
         }
 
         /// <summary>
