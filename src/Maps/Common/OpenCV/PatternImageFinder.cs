@@ -263,14 +263,14 @@ namespace Maps.Common.OpenCV
           if (Maps.Common.Types.Decimal.FloatEqualsWithDelta(value1, imageValue))
           {
             DirectMemoryHandler.SetInt(localMaxBinaryPtr, localMaxBinaryType, imageWidth, z, x, 1, localMaxBinary);
-            // Each flag is written twice: once through the raw pointer and once through Set<int>.
-            localMaxBinary.Set<int>(z, x, 1);
+            // Each flag is written twice: once through the raw pointer and once through Set<byte>.
+            localMaxBinary.Set<byte>(z, x, 1);
             count++;
           }
           else
           {
             DirectMemoryHandler.SetInt(localMaxBinaryPtr, localMaxBinaryType, imageWidth, z, x, 0, localMaxBinary);
-            localMaxBinary.Set<int>(z, x, 0);
+            localMaxBinary.Set<byte>(z, x, 0);
           }
         }
       }
@@ -384,9 +384,9 @@ namespace Maps.Common.OpenCV
             if (i == 1)
             {
               // At full resolution both the window and the pattern are blurred. patternImage is
-              // reassigned, so it is blurred again for every later candidate at this level.
+              // blurred from the unblurred level image, so every candidate sees the same pattern.
               sub = Cv22GaussianBlur(sub, imgSubWidth, imgSubHeight, new Size(3, 3), 1);
-              patternImage = Cv22GaussianBlur(patternImage, patternImageWidth, patternImageHeight, new Size(3, 3), 1);
+              patternImage = Cv22GaussianBlur(pyr_pattern[i - 1], patternImageWidth, patternImageHeight, new Size(3, 3), 1);
             }
 
             // This is half the smaller growth of the rotated bounds plus 5. It is passed as the
