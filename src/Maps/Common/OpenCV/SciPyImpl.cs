@@ -119,6 +119,8 @@ namespace Maps.Common.OpenCV
 
             GC.KeepAlive( holeCopy ); // Keep the Mat alive while its raw data pointer is in use
             GC.KeepAlive( filter ); // Keep the Mat alive while its raw data pointer is in use
+            filter.Dispose();
+            holeCopy.Dispose();
 
             // An empty peak list, or num_peaks of zero or less, gives an empty result.
             result = GetHighIntensityPeaks( peaks, num_peaks );
