@@ -932,30 +932,40 @@ namespace Maps.Common.Pyramid
         {
             var renderer = CreateImageRenderer(level, column, row);
 
-            if (keepTopmost && level < 0 && topmostTileCache != null)
+            if (keepTopmost && level < 0)
             {
                 lock (topTileCacheLock)
                 {
                     // The indexer throws if the level is below the lowest level the topmost set
                     // was built for.
-                    return topmostTileCache[level].AddReference();
+                    if (topmostTileCache != null)
+                        return topmostTileCache[level].AddReference();
                 }
             }
 
             // check if the image is cached but no longer key... if so, queue a new load request that 
             // will be fulfilled once the image gets loaded.
-            if (compoundImageCache.IsInvalid(renderer.Key))
+            bool queueRefresh = false;
+            Reference<Bitmap> existingLoadedImage;
+            lock (compoundImageCache)
             {
-                // With invalidOk the stale image is still returned below while a fresh render is
-                // queued. Without it the entry is removed, so the caller blocks for a fresh
-                // render.
-                if (invalidOk)
-                    QueueLoad(level, column, row);
-                else
-                    compoundImageCache.Remove(renderer.Key);
+                if (compoundImageCache.IsInvalid(renderer.Key))
+                {
+                    // With invalidOk the stale image is still returned below while a fresh render is
+                    // queued. Without it the entry is removed, so the caller blocks for a fresh
+                    // render.
+                    if (invalidOk)
+                        queueRefresh = true;
+                    else
+                        compoundImageCache.Remove(renderer.Key);
+                }
+
+                existingLoadedImage = compoundImageCache.Get(renderer.Key);
             }
 
-            var existingLoadedImage = compoundImageCache.Get(renderer.Key);
+            if (queueRefresh)
+                QueueLoad(level, column, row);
+
             if (existingLoadedImage != null)
                 return existingLoadedImage;
 
@@ -983,11 +993,12 @@ namespace Maps.Common.Pyramid
 
                     // For negative levels UpdateResultCache stores the result only in the topmost
                     // set, so the reference has to come from there.
-                    if (keepTopmost && level < 0 && topmostTileCache != null)
+                    if (keepTopmost && level < 0)
                     {
                         lock (topTileCacheLock)
                         {
-                            return topmostTileCache[level].AddReference();
+                            if (topmostTileCache != null)
+                                return topmostTileCache[level].AddReference();
                         }
                     }
 
