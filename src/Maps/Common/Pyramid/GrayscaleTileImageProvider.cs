@@ -110,6 +110,10 @@ namespace Maps.Common.Pyramid
             {
                 return this.ConvertImageTo32bpp(sourceImage);
             }
+            else if (this.DiskPixelFormat == PixelFormats.Indexed8)
+            {
+                return sourceImage;
+            }
             throw new ArgumentException("Unsupported pixel format.", "sourceImage");
         }
 

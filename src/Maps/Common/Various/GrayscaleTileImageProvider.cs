@@ -91,6 +91,9 @@ namespace Maps.Common.Various
             if (this.DiskFormat == PixelFormats.Bgra32)
 				return ConvertImageTo32bpp(sourceImage);
 
+			if (this.DiskFormat == PixelFormats.Indexed8)
+				return sourceImage;
+
 			throw new ArgumentException("Unsupported pixel format.", "sourceImage");
         }
 
