@@ -127,7 +127,7 @@ namespace Maps.Common.Shaders
                     // 0.4 gives 0.5. If min equals max the division yields infinity or NaN.
                     pixelRange = (valueFloat - pixelMin) / (pixelMax - pixelMin);
 
-                    if (pixelRange < 0)
+                    if (pixelRange < 0 || double.IsNaN(pixelRange))
                     {
                         pixelRange = 0;
                     }
@@ -262,9 +262,9 @@ namespace Maps.Common.Shaders
         {
             #region WriteableBitmap
             Int32Rect rect = new Int32Rect(0, 0, width, height);
-            // Pixel dimensions are scaled by DPI just as in ChannelColorMapShader. WritePixels
-            // still writes only a width×height rect.
-            var outBmp = new WriteableBitmap((int)(width * dpiX / WPF_DPI_X), (int)(height * dpiY / WPF_DPI_Y), dpiX, dpiY, PixelFormats.Pbgra32, null);
+            // Pixel dimensions match the width×height rect that WritePixels writes; DPI is
+            // passed through as metadata only.
+            var outBmp = new WriteableBitmap(width, height, dpiX, dpiY, PixelFormats.Pbgra32, null);
             outBmp.WritePixels(rect, targetPixels, outputStride, 0);
             return outBmp;
             #endregion
