@@ -105,7 +105,7 @@ namespace Maps.Common.Shaders
                 var orderedSoures = new List<ChannelMixerSource>();
                 bool firstIsOutput = true;
                 // If the first operation was subtraction
-                var firstOperationIsSubtractive = sortedSources.GetRange(0, i - 1).Count(x => !x.Additive) > 0;
+                var firstOperationIsSubtractive = sortedSources.GetRange(0, i).Count(x => !x.Additive) > 0;
                 orderedSoures.Add(new ChannelMixerSource()
                 {
                     BitmapSource = temporaryOutputBitmap,
