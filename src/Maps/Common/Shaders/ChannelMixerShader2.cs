@@ -218,11 +218,11 @@ namespace Maps.Common.Shaders
 							}
 							else
 							{
-								// This branch divides by alpha, so it writes straight rather than
-								// premultiplied colour into the Pbgra32 buffer.
-								pixOutput->Blue = (byte)((B / a) * 255.0 + 0.5);
-								pixOutput->Green = (byte)((G / a) * 255.0 + 0.5);
-								pixOutput->Red = (byte)((R / a) * 255.0 + 0.5);
+								// The colour is already premultiplied, so it is stored as is in
+								// the Pbgra32 buffer.
+								pixOutput->Blue = (byte)(B * 255.0 + 0.5);
+								pixOutput->Green = (byte)(G * 255.0 + 0.5);
+								pixOutput->Red = (byte)(R * 255.0 + 0.5);
 								pixOutput->Alpha = (byte)(a * 255.0 + 0.5);
 							}
 						}
@@ -278,7 +278,7 @@ namespace Maps.Common.Shaders
 							}
 							else
 							{
-								// Unlike the per-pixel branch there is no division by alpha, so
+								// As in the per-pixel branch there is no division by alpha, so
 								// the stored colour stays premultiplied.
 								pixOutput->Blue = (byte)(B * 255.0 + 0.5);
 								pixOutput->Green = (byte)(G * 255.0 + 0.5);
