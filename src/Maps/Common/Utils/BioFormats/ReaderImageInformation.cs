@@ -623,7 +623,7 @@ namespace Maps.Common.Utils.BioFormats
         /// </summary>
         private void LookForAlrinorZStacks()
         {
-            if (ImagePlaneCount > 1)
+            if (ImagePlaneCount > 1 && DimensionXYZ[2] > 1)
             {
                 // Keys are sorted and the first match is used, so with several setting definitions
                 // the lowest-sorting Begin and End are paired.
@@ -636,14 +636,13 @@ namespace Maps.Common.Utils.BioFormats
                     {
                         // The planes are spaced evenly between Begin and End, with the value in
                         // metres. For example, Begin 0, End 0.00002 and 5 planes give 0.000005 m.
-                        // The ImagePlaneCount > 1 guard keeps the divisor non-zero.
-                        double spacing = (endValue - startValue) / (ImagePlaneCount - 1);
+                        // The DimensionXYZ[2] > 1 guard keeps the divisor non-zero.
+                        double spacing = (endValue - startValue) / (DimensionXYZ[2] - 1);
                         // spacing is measured in meter
                         ZPlaneSpacing = new Length(spacing, Length.LengthUnit.Meter);
 
-                        // z advances by the spacing once per image plane index, not per Z index.
-                        // With several channels or time points, successive planes receive
-                        // increasing Z values.
+                        // z is offset by the spacing once per Z index, so planes of different
+                        // channels or time points at the same Z slice share one Z value.
                         double z = startValue;
                         for (int p = 0; p < ImagePlaneCount; p++)
                         {
@@ -656,8 +655,7 @@ namespace Maps.Common.Utils.BioFormats
                             // it holds the default Position. Only its X and Y are carried over,
                             // and Z is replaced.
                             var position = ImagePlanePositions[indexZ, indexC, indexT];
-                            ImagePlanePositions[indexZ, indexC, indexT] = new Position(position.X, position.Y, new Length(z, Length.LengthUnit.Meter));
-                            z += spacing;
+                            ImagePlanePositions[indexZ, indexC, indexT] = new Position(position.X, position.Y, new Length(z + indexZ * spacing, Length.LengthUnit.Meter));
                         }
                     }
                 }
