@@ -44,6 +44,10 @@ namespace Maps.Common.Tests
                 deleter.Start();
                 Assert.False(Directory.Exists(destination));
                 Assert.Equal(100, deleter.Progress);
+
+                // A source given with a trailing separator copies to the same places.
+                factory.CreateDirectoryCopier(source + Path.DirectorySeparatorChar, destination, CancellationToken.None, new List<string>()).Start();
+                Assert.Equal("c", File.ReadAllText(Path.Combine(destination, "sub", "deeper", "c.txt")));
             }
         }
 

@@ -19,8 +19,8 @@ namespace Maps.Common.Utils
             CancellationToken cancellationToken) :
             base(directoryWrap, fileWrap, pathWrap, fileExclusionList, cancellationToken)
         {
-            // Full paths are needed because item paths are cut by the source length plus one
-            // separator; a relative source would misalign the substring.
+            // Full paths are needed because item paths are cut by the source length and the
+            // following separator; a relative source would misalign the substring.
             fullSourceDirectoryPath = pathWrap.GetFullPath(sourceDirectory);
             fullDestinationDirectoryPath = pathWrap.GetFullPath(destinationDirectory);
         }
@@ -72,14 +72,16 @@ namespace Maps.Common.Utils
 
                     // Removes the source root and its trailing backslash. For example,
                     // C:\a\b\x.txt under C:\a becomes b\x.txt.
-                    var fullSubPath = item.FullName.Substring(fullSourceDirectoryPath.Length + 1);
+                    var fullSubPath = item.FullName.Substring(fullSourceDirectoryPath.Length)
+                        .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
                     var fullDestinationPath = PathWrap.Combine(fullDestinationDirectoryPath, fullSubPath);
                     // An existing destination file is overwritten.
                     FileWrap.Copy(item.FullName, fullDestinationPath, true);
                 }
                 else if (item is DirectoryItem_Subdir)
                 {
-                    var fullSubPath = item.FullName.Substring(fullSourceDirectoryPath.Length + 1);
+                    var fullSubPath = item.FullName.Substring(fullSourceDirectoryPath.Length)
+                        .TrimStart(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
                     var fullSubDirPath = PathWrap.Combine(fullDestinationDirectoryPath, fullSubPath);
                     DirectoryWrap.CreateDirectory(fullSubDirPath);
                 }
