@@ -27,6 +27,8 @@ namespace Maps.Common.Utils
             // For a value that is not a defined member, such as a combined flags value, ToString()
             // names no field and fi is null.
             FieldInfo fi = enumValue.GetType().GetField(enumValue.ToString());
+            if (fi == null)
+                return enumValue.ToString();
 
             EnumStringAttribute[] attributes =
                 (EnumStringAttribute[])fi.GetCustomAttributes(typeof(EnumStringAttribute), false);
