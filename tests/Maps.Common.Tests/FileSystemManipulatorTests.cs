@@ -50,6 +50,7 @@ namespace Maps.Common.Tests
                 var manipulator = new FileSystemManipulator();
                 manipulator.AddCommand(new FileSystemMoveFileCommand(folder.File("a.txt", "a"), folder.File("moved.txt")));
                 manipulator.AddCommand(new FileSystemDeleteFileCommand(folder.File("x.txt", "x")));
+                manipulator.AddCommand(new FileSystemCopyDirCommand(Path.GetDirectoryName(folder.File("src/c.txt", "c")), Path.GetDirectoryName(folder.File("dst/keep.txt", "k"))));
                 manipulator.AddCommand(new FileSystemCopyFileCommand(folder.File("missing.txt"), folder.File("c.txt")) { NumRetries = 2, RetryTimeMS = 1 });
 
                 var finished = RunToEnd(manipulator, new List<double>());
@@ -59,6 +60,8 @@ namespace Maps.Common.Tests
                 Assert.True(File.Exists(folder.File("a.txt")));
                 Assert.False(File.Exists(folder.File("moved.txt")));
                 Assert.Equal("x", File.ReadAllText(folder.File("x.txt")));
+                Assert.Equal("k", File.ReadAllText(folder.File("dst/keep.txt")));
+                Assert.False(File.Exists(folder.File("dst/c.txt")));
                 Assert.Throws<InvalidOperationException>(() => manipulator.AddCommand(new FileSystemDeleteFileCommand("y")));
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 
@@ -6,6 +7,8 @@ namespace Maps.Common.Utils
 {
     public class FileSystemCopyDirCommand : FileSystemCopyCommand
     {
+        private readonly List<string> _createdFiles = new List<string>();
+        private readonly List<string> _createdDirs = new List<string>();
         public FileSystemCopyDirCommand(string sourcePath, string destinationPath) : base(sourcePath, destinationPath)
         {
         }
@@ -16,8 +19,7 @@ namespace Maps.Common.Utils
             {
                 try
                 {
-                    // A retry after a partial copy hits the files already copied, because CopyTo
-                    // does not overwrite them.
+                    // A retry after a partial copy overwrites the files that it copied.
                     CopyDirectory(SourcePath, DestinationPath, true);
                     break;
                 }
@@ -38,9 +40,11 @@ namespace Maps.Common.Utils
 
         public override void Rollback()
         {
-            // Deletes the whole destination tree, including anything that was already there before
-            // the copy.
-            Directory.Delete(DestinationPath, true);
+            // Deletes only the files and directories that the copy created.
+            foreach (var createdFile in _createdFiles)
+                if (File.Exists(createdFile)) File.Delete(createdFile);
+            foreach (var createdDir in _createdDirs)
+                if (Directory.Exists(createdDir)) Directory.Delete(createdDir, true);
         }
 
 
@@ -57,14 +61,16 @@ namespace Maps.Common.Utils
             var dirs = dirInfo.GetDirectories();
 
             // Create the destination directory
+            if (!Directory.Exists(destinationDir)) _createdDirs.Add(destinationDir);
             Directory.CreateDirectory(destinationDir);
 
             // Get the files in the source directory and copy to the destination directory
             foreach (var file in dirInfo.GetFiles())
             {
                 var targetFilePath = Path.Combine(destinationDir, file.Name);
-                // Fails if the target file already exists.
-                file.CopyTo(targetFilePath);
+                // Overwrites only a file that this copy created, as on a retry after a partial copy.
+                if (!File.Exists(targetFilePath)) _createdFiles.Add(targetFilePath);
+                file.CopyTo(targetFilePath, _createdFiles.Contains(targetFilePath));
             }
 
             // If recursive and copying subdirectories, recursively call this method
