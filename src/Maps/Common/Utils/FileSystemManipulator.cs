@@ -103,9 +103,9 @@ namespace Maps.Common.Utils
                         }
                         catch (Exception exec2ex)
                         {
-                            // A failed rollback raises Finished, but the loop goes on, so Finished
-                            // can fire several times before the final call.
+                            // A failed rollback raises Finished once and stops the rollback.
                             OnFinished(exec1ex, exec2ex);
+                            return;
                         }
 
                         currentCommandIndex--;
@@ -123,20 +123,20 @@ namespace Maps.Common.Utils
             }
 
             // Cleanup
+            Exception cleanupException = null;
             for (var copyIndex = 0; copyIndex < commands.Count; copyIndex++)
             {
                 try
                 {
                     commands[copyIndex].Cleanup();
                 }
-                catch (Exception)
+                catch (Exception cleanupEx)
                 {
-                    OnFinished();
-                    return;
+                    if (cleanupException == null) { cleanupException = cleanupEx; }
                 }
             }
 
-            OnFinished();
+            OnFinished(cleanupException);
         }
 
         private void UpdateProgress()
