@@ -61,7 +61,7 @@ namespace Maps.Common.Utils
 
                 // Images at or under the limit are decoded in one go. Larger ones go through a
                 // reader that keeps only one piece in memory at a time.
-                if (tiff.Height() * tiff.Width() <= MaxImageSize)
+                if ((long)tiff.Height() * tiff.Width() <= MaxImageSize)
                 {
                     DrawWholeImage(filename, imagePyramid, destRect);
                 }
@@ -295,7 +295,7 @@ namespace Maps.Common.Utils
                         destRect.Height = newTileHeight;
                         bitmap = new WriteableBitmap(destRect.Width, destRect.Height, 90, 90, format, null);
                     }
-                    else if (bitmap.Width < tileWidth)
+                    else if (bitmap.PixelWidth < tileWidth)
                     {
                         bitmap = new WriteableBitmap(destRect.Width, destRect.Height, 90, 90, format, null);
                     }
