@@ -214,7 +214,7 @@ namespace Maps.Common.Utils
             byte* sourcePixelAddress = (byte*)imagePart.ImageBuffer.Buffer.ToPointer();
             int sourceStride = imagePart.ImageBuffer.Stride;
             bool firstImage = this.imageCount == 0;
-            if (y == 0 && x == 0)
+            if (y == 0 && x == 0 && targetStride == width * bytesPerPixel && sourceStride == width * bytesPerPixel)
             {
 
                 byte* currentTargetPixelAddress = targetPixelAddress;
