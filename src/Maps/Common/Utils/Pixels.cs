@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Media;
 using System.Xml;
@@ -70,14 +71,14 @@ namespace Maps.Common.Utils
 
 			if (xmlPixels.HasAttribute("PhysicalSizeX"))
 			{
-				// double.Parse uses the current culture, so a decimal point may fail to parse
-				// under a locale that uses a comma.
-				physicalSizeX = double.Parse(xmlPixels.GetAttribute("PhysicalSizeX"));
+				// double.Parse uses the invariant culture, so a decimal point parses the same
+				// under every locale.
+				physicalSizeX = double.Parse(xmlPixels.GetAttribute("PhysicalSizeX"), CultureInfo.InvariantCulture);
 			}
 
 			if (xmlPixels.HasAttribute("PhysicalSizeY"))
 			{
-				physicalSizeY = double.Parse(xmlPixels.GetAttribute("PhysicalSizeY"));
+				physicalSizeY = double.Parse(xmlPixels.GetAttribute("PhysicalSizeY"), CultureInfo.InvariantCulture);
 			}
 
 			if (xmlPixels.HasAttribute("PhysicalSizeXUnit"))
@@ -279,13 +280,14 @@ namespace Maps.Common.Utils
 		public string DimensionOrder
 		{
 			get { return dimensionOrder; }
-			// Only a changed order rebuilds the planes; the new order is not written to the
+			// Only a changed order rebuilds the planes; the new order is also written to the
 			// DimensionOrder attribute here.
 			set
 			{
 				if (dimensionOrder != value)
 				{
 					dimensionOrder = value;
+					XmlPixels.SetAttribute("DimensionOrder", dimensionOrder);
 					UpdatePlanes();
 				}
 			}
@@ -301,7 +303,7 @@ namespace Maps.Common.Utils
 				if (!Maps.Common.Types.Decimal.DoubleEqualsWithDelta(value, this.physicalSizeX))
 				{
 					this.physicalSizeX = value;
-					XmlPixels.SetAttribute("PhysicalSizeX", this.physicalSizeX.ToString());
+					XmlPixels.SetAttribute("PhysicalSizeX", this.physicalSizeX.ToString(CultureInfo.InvariantCulture));
 				}
 			}
 		}
@@ -314,7 +316,7 @@ namespace Maps.Common.Utils
 				if (!Maps.Common.Types.Decimal.DoubleEqualsWithDelta(value, this.physicalSizeY))
 				{
 					this.physicalSizeY = value;
-					XmlPixels.SetAttribute("PhysicalSizeY", this.physicalSizeY.ToString());
+					XmlPixels.SetAttribute("PhysicalSizeY", this.physicalSizeY.ToString(CultureInfo.InvariantCulture));
 				}
 			}
 		}
@@ -389,7 +391,7 @@ namespace Maps.Common.Utils
 		public void RemoveAllPlanes()
 		{
 			XmlNamespaceManager nsmgr = xmlNamespaceManager;
-			foreach (XmlNode xmlPlane in XmlPixels.SelectNodes(omeReadPrefix + "Plane", nsmgr))
+			foreach (XmlNode xmlPlane in XmlPixels.SelectNodes(omeReadPrefix + "Plane", nsmgr).Cast<XmlNode>().ToList())
 			{
 				XmlPixels.RemoveChild(xmlPlane);
 			}
