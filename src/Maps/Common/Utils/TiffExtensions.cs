@@ -254,10 +254,10 @@ namespace Maps.Common.Utils
             // length. The count read is returned.
             var compression = image.Compression();
 
-            if (compression == BitMiracle.LibTiff.Classic.Compression.NONE)
+            if (compression == BitMiracle.LibTiff.Classic.Compression.NONE && !image.IsByteSwapped())
             {
-                // With no compression the stored bytes are the pixels, so the raw read needs no
-                // decoding.
+                // With no compression and native byte order the stored bytes are the pixels, so
+                // the raw read needs no decoding.
                 return image.ReadRawStrip(stripNumber, buffer, offset, buffer.Length - offset);
             }
             else
