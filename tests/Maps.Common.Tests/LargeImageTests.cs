@@ -124,6 +124,14 @@ namespace Maps.Common.Tests
                 Assert.Equal(0, pixels[13]);
                 Assert.Throws<ArgumentException>(() => new TransparentHelper().MakeTransparent(rgba, TransparentColor.Red, 0, 1));
             }
+
+            // 60000 stretched over 16383..65535 gives 65535 * 43617 / 49152 = 58155.
+            using (var grey16 = new RawImage(1, 1, RawImage.Encoding.UInteger, 16, RawImage.Access.ReadWrite))
+            {
+                Marshal.Copy(BitConverter.GetBytes((ushort)60000), 0, grey16.GetWriteAccess<byte>().Ptr(), 2);
+                var red = Pixels(new TransparentHelper().MakeTransparent(grey16, TransparentColor.Red, 0.25f, 1))[0];
+                Assert.Equal(58155 * TransparentColor.Red.RedMultiplierInt / 65535, red);
+            }
         }
 
         [Fact]

@@ -190,9 +190,9 @@ namespace Maps.Common.Utils
                         {
                             int v = max - min;
                             if (v == 0) v = 1;
-                            // The product fits in an int, since 65535 times at most 65535 stays
-                            // below the int limit.
-                            val = (ushort)((65535 * (val - min)) / v);
+                            // The product is computed as a long, since 65535 times up to 65535
+                            // can exceed the int limit.
+                            val = (ushort)((65535L * (val - min)) / v);
                         }
 
                         // Scales a 0..65535 value down to 0..255, for example 32768 with
