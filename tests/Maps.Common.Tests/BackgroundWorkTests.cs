@@ -43,7 +43,37 @@ namespace Maps.Common.Tests
             Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(new[] { 25f, 50f, 75f, 100f }, progress);
             Assert.Equal(sta ? ApartmentState.STA : ApartmentState.MTA, process.Apartment);
-            Assert.Throws<NotSupportedException>(() => process.Run());
+            Assert.False(process.IsRunning);
+
+            done.Reset();
+            process.Run();
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+        }
+
+        private class Failing : BackgroundProcess
+        {
+            public Failing(bool sta) : base(sta) { }
+
+            protected override void RunInternal()
+            {
+                throw new InvalidOperationException("broken");
+            }
+        }
+
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void AFailingBackgroundProcessReportsItsException(bool sta)
+        {
+            var process = new Failing(sta);
+            Exception reported = null;
+            var done = new ManualResetEventSlim();
+            process.Finished += (s, e) => { reported = e.Exception; done.Set(); };
+
+            process.Run();
+
+            Assert.True(done.Wait(TimeSpan.FromSeconds(10)));
+            Assert.IsType<InvalidOperationException>(reported);
         }
 
         [Fact]

@@ -156,6 +156,7 @@ namespace Maps.Common.Various
                 throw new NotSupportedException();
 
             IsRunning = true;
+            this.Exception = null;
             if (useStaThread)
             {
                 int currentId;
@@ -195,15 +196,20 @@ namespace Maps.Common.Various
         /// </remarks>
         void PrivateRunInternal()
         {
-            // There is no catch, so an exception from RunInternal still raises Finished but then
-            // leaves the thread; Exception is reported only if RunInternal sets it itself.
+            // An exception from RunInternal is stored in Exception and reported through Finished
+            // instead of leaving the thread.
             try
             {
                 OnStarted();
                 this.RunInternal();
             }
+            catch (Exception ex)
+            {
+                this.Exception = ex;
+            }
             finally
             {
+                IsRunning = false;
                 OnFinished();
                 // Shuts down any dispatcher this thread created, so WPF objects made during the
                 // work do not keep the thread's dispatcher alive.
@@ -225,10 +231,14 @@ namespace Maps.Common.Various
                 OnStarted();
                 this.RunInternal();
             }
+            catch (Exception ex)
+            {
+                this.Exception = ex;
+            }
             finally
             {
-                // IsRunning is never reset after finishing, so a second call to Run throws
-                // NotSupportedException.
+                // IsRunning is reset after finishing, so Run can be called again.
+                IsRunning = false;
                 OnFinished();
             }
         }
