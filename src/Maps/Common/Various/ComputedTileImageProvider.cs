@@ -853,7 +853,17 @@ namespace Maps.Common.Various
 				loadedBitmaps.Add(result);
 			}
 			var compoundBitmap = new Bitmap(TileSize.Width, TileSize.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-			renderer.RenderCompoundImage(loadedBitmaps, compoundBitmap);
+			try
+			{
+				renderer.RenderCompoundImage(loadedBitmaps, compoundBitmap);
+			}
+			finally
+			{
+				foreach (var loadedBitmap in loadedBitmaps)
+				{
+					loadedBitmap.Dispose();
+				}
+			}
 			return compoundBitmap;
 		}
 
@@ -862,20 +872,32 @@ namespace Maps.Common.Various
 		{
 			var renderer = CreateImageRenderer(level, column, row);
 
-			if (keepTopmost && level < 0 && topmostTileCache != null)
+			if (keepTopmost && level < 0)
 			{
 				lock (this.topTileCacheLock)
 				{
-					return topmostTileCache[level].AddReference();
+					if (topmostTileCache != null)
+					{
+						return topmostTileCache[level].AddReference();
+					}
 				}
 			}
 			// An invalid entry triggers a background render, and the lookup below still runs.
-			if (compoundImageCache.IsInvalid(renderer.Key))
+			bool isInvalid;
+			lock (compoundImageCache)
+			{
+				isInvalid = compoundImageCache.IsInvalid(renderer.Key);
+			}
+			if (isInvalid)
 			{
 				QueueLoad(level, column, row);
 			}
 
-			var compoundCacheItem = compoundImageCache.Get(renderer.Key);
+			Reference<Bitmap> compoundCacheItem;
+			lock (compoundImageCache)
+			{
+				compoundCacheItem = compoundImageCache.Get(renderer.Key);
+			}
 			if (compoundCacheItem != null)
 			{
 				return compoundCacheItem;
@@ -903,11 +925,14 @@ namespace Maps.Common.Various
 
 					// UpdateResultCache may have just rebuilt the overview copies, so negative
 					// levels are answered from them.
-					if (keepTopmost && level < 0 && topmostTileCache != null)
+					if (keepTopmost && level < 0)
 					{
 						lock (this.topTileCacheLock)
 						{
-							return topmostTileCache[level].AddReference();
+							if (topmostTileCache != null)
+							{
+								return topmostTileCache[level].AddReference();
+							}
 						}
 					}
 					return compoundImageCache.Get(renderer.Key);
@@ -1278,11 +1303,11 @@ namespace Maps.Common.Various
 			// The output has half the width and height of the input; for example, 512x512 becomes
 			// 256x256.
 			this.transformedBitmapBuffer = WriteableBitmapUtil.BilinearShrinkHalfSize(input);
-			// A converter from an earlier call is pointed at the new halved image so its output
-			// matches this call.
+			// A converter from an earlier call ignores changes made after initialisation, so it
+			// is dropped and a new one is built for the new halved image.
 			if (this.formatBitmapBuffer != null && this.formatBitmapBuffer.CheckAccess())
 			{
-				this.formatBitmapBuffer.Source = this.transformedBitmapBuffer;
+				this.formatBitmapBuffer = null;
 			}
 			if (this.transformedBitmapBuffer.Format != Format)
 			{
