@@ -103,7 +103,7 @@ namespace Maps.Common.Various
 				if (this.srcPath != value)
 				{
 					this.srcPath = value;
-					this.fullSrcPath = System.IO.Path.GetFullPath(this.srcPath);
+					this.fullSrcPath = System.IO.Path.GetFullPath(this.srcPath).TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
 				}
 			}
 		}
@@ -240,6 +240,7 @@ namespace Maps.Common.Various
 				throw new NotSupportedException();
 			}
 			this.cancelled = false;
+			this.Exception = null;
 			this.IsRunning = true;
 			this.copyItems.Clear();
 			this.OnStarted();
@@ -310,6 +311,7 @@ namespace Maps.Common.Various
 				throw new NotSupportedException();
 			}
 			this.cancelled = false;
+			this.Exception = null;
 			this.IsRunning = true;
 			this.copyItems.Clear();
 			this.OnStarted();
