@@ -345,9 +345,9 @@ namespace Maps.Common.Various
                     sourceBitmapSource = sourceBitmap;
                 }
 
-                // This uses a non-short-circuit OR. Both comparisons are evaluated, which is
-                // harmless here.
-                if (channelRecords[i].OriginalPixelDepth == 8 | channelRecords[i].OriginalPixelDepth == 16) // 8bpp or 16bpp greyscale
+                // Every depth other than 32 was copied as greyscale above, so it is rendered by
+                // the greyscale shader.
+                if (channelRecords[i].OriginalPixelDepth != 32) // Gray8 or Gray16 greyscale
                 {
                     // we will use ChannelCorrelationShader2 for greyscale, need to pre-render
                     ChannelCorrelationShader2 channelCorrelationShader = new ChannelCorrelationShader2(imageSize.Width, imageSize.Height, 96, 96);
@@ -544,8 +544,8 @@ namespace Maps.Common.Various
         }
 
         /// <summary>
-        /// Only disposes the quit event. The worker thread is a background thread, so it does not
-        /// keep the process alive.
+        /// Signals the worker thread to quit, waits for it to end and then disposes the quit event.
+        /// The worker thread is a background thread, so it does not keep the process alive.
         /// </summary>
         protected virtual void OnDispose(bool disposing)
         {
@@ -553,6 +553,8 @@ namespace Maps.Common.Various
             {
                 if (this.quitWorkerThreads != null)
                 {
+                    this.quitWorkerThreads.Set();
+                    this.imageThread.Join();
                     this.quitWorkerThreads.Dispose();
                     this.quitWorkerThreads = null;
                 }
