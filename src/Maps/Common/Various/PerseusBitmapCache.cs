@@ -32,36 +32,51 @@ namespace Maps.Common.Various
 
         protected override void OnCleared()
         {
-            invalidBitmapKeys.Clear();
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Clear();
+            }
             base.OnCleared();
         }
 
         protected override void OnAdded(string uniqueKey, Bitmap item)
         {
             base.OnAdded(uniqueKey, item);
-            invalidBitmapKeys.Remove(uniqueKey);
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Remove(uniqueKey);
+            }
         }
 
         protected override void OnRemoved(string uniqueKey)
         {
-            invalidBitmapKeys.Remove(uniqueKey);
+            lock (invalidBitmapKeys)
+            {
+                invalidBitmapKeys.Remove(uniqueKey);
+            }
             base.OnRemoved(uniqueKey);
         }
 
         protected override void OnMoved(string srcKey, string destKey)
         {
-            if (invalidBitmapKeys.Remove(srcKey))
+            lock (invalidBitmapKeys)
             {
-                invalidBitmapKeys.Add(destKey);
+                if (invalidBitmapKeys.Remove(srcKey))
+                {
+                    invalidBitmapKeys.Add(destKey);
+                }
             }
             base.OnMoved(srcKey, destKey);
         }
 
         public void Invalidate(string key)
         {
-            if (!invalidBitmapKeys.Contains(key))
+            lock (invalidBitmapKeys)
             {
-                invalidBitmapKeys.Add(key);
+                if (!invalidBitmapKeys.Contains(key))
+                {
+                    invalidBitmapKeys.Add(key);
+                }
             }
         }
 
@@ -75,7 +90,10 @@ namespace Maps.Common.Various
 
         public bool IsInvalid(string key)
         {
-            return invalidBitmapKeys.Contains(key);
+            lock (invalidBitmapKeys)
+            {
+                return invalidBitmapKeys.Contains(key);
+            }
         }
     }
 }
