@@ -32,6 +32,10 @@ namespace Maps.Common.Various
         {
             lock (cacheSyncRoot)
             {
+                foreach (CacheEntry cacheEntry in cache.Values)
+                {
+                    cacheEntry.Dispose();
+                }
                 cache.Clear();
                 CurrentCacheSize = 0;
 
@@ -292,7 +296,13 @@ namespace Maps.Common.Various
         /// </summary>
         public IEnumerable<string> Keys
         {
-            get { return cache.Keys; }
+            get
+            {
+                lock (cacheSyncRoot)
+                {
+                    return new List<string>(cache.Keys);
+                }
+            }
         }
 
         #region Cache management methods
