@@ -1408,11 +1408,11 @@ namespace Maps.Common.Pyramid
 
             
 
-            // A converter this thread can access is pointed at the newest shrunk image before
-            // deciding whether conversion is needed at all.
+            // A converter this thread can access ignores property changes after initialization,
+            // so it is dropped and a new one is built for the newest shrunk image when needed.
             if (formatBitmapBuffer != null && formatBitmapBuffer.CheckAccess())
             {
-                formatBitmapBuffer.Source = transformedBitmapBuffer;
+                formatBitmapBuffer = null;
             }
 
             if (transformedBitmapBuffer.Format != Format)

@@ -982,9 +982,9 @@ namespace Maps.Common.Pyramid
 
             if (formatBitmapBuffer != null && formatBitmapBuffer.CheckAccess())
             {
-                // A converter that can still be used from this thread is pointed at the new shrunk
-                // frame.
-                formatBitmapBuffer.Source = transformedBitmapBuffer;
+                // A converter that can still be used from this thread ignores property changes
+                // after initialization, so it is dropped and a new one is built for the new frame.
+                formatBitmapBuffer = null;
             }
 
 

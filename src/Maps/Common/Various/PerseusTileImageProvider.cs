@@ -1063,9 +1063,9 @@ namespace Maps.Common.Various
             transformedBitmapBuffer = WriteableBitmapUtil.BilinearShrinkHalfSize(sourceImage);
             if (formatBitmapBuffer != null && formatBitmapBuffer.CheckAccess())
             {
-                // Points the existing converter at the new half-size image before deciding whether
-                // a format conversion is needed.
-                formatBitmapBuffer.Source = transformedBitmapBuffer;
+                // Drops the existing converter, since it ignores property changes after
+                // initialization; a new one is built for the new half-size image when needed.
+                formatBitmapBuffer = null;
             }
             if (transformedBitmapBuffer.Format != Format)
             {
