@@ -134,7 +134,7 @@ namespace Rendario.Applications.Common
             Expression<Func<T>> nestingObjectPropertyExpresion)
         {
             // A leading dot gives 0 and no dot gives -1; both count as not nested.
-            int firstDot = args.PropertyName.IndexOf(".");
+            int firstDot = args.PropertyName?.IndexOf(".") ?? -1;
             if (firstDot > 0)
             {
                 var memberExpression = (MemberExpression)nestingObjectPropertyExpresion.Body;
