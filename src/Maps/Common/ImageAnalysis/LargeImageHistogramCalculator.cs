@@ -194,7 +194,7 @@ namespace Maps.Common.ImageAnalysis
                         {
                             continue;
                         }
-                        value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
+                        value = Convert.ToUInt16(((value - rangeMinBin) / realRange) * (numBins - 1));
                         tmpBins[value]++;
                     }
                     pos += rawStride;
@@ -225,7 +225,7 @@ namespace Maps.Common.ImageAnalysis
                         {
                             continue;
                         }
-                        value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
+                        value = Convert.ToUInt16(((value - rangeMinBin) / realRange) * (numBins - 1));
                         tmpBins[value]++;
                     }
                     pos += rawStride;
@@ -278,7 +278,7 @@ namespace Maps.Common.ImageAnalysis
                         {
                             continue;
                         }
-                        value = (ushort)(Convert.ToUInt16((((value - rangeMinBin) / realRange) * (numBins - 1))));
+                        value = Convert.ToUInt16(((value - rangeMinBin) / realRange) * (numBins - 1));
                         tmpBins[value]++;
                     }
                     pos += rawStride;
