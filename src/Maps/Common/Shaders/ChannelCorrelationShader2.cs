@@ -88,12 +88,12 @@ namespace Maps.Common.Shaders
             byte Bc = 0;
             bool isSolid = false;
             bool colormap = this.UseLUT;
-            // Despite the name, this is the number of bytes per pixel: (32+7)/8 = 4.
-            int bitsPerPixel = (PixelFormats.Pbgra32.BitsPerPixel + 7) / 8;
+            // (32+7)/8 = 4 bytes per pixel.
+            int bytesPerPixel = (PixelFormats.Pbgra32.BitsPerPixel + 7) / 8;
             int tSize = bit16 ? 65536 : 256;
             // Unmanaged memory is used so the table can be written through raw pointers. It is
             // freed at the end, and an exception in between would leak it.
-            IntPtr ptrLUT = System.Runtime.InteropServices.Marshal.AllocHGlobal(bitsPerPixel * tSize);
+            IntPtr ptrLUT = System.Runtime.InteropServices.Marshal.AllocHGlobal(bytesPerPixel * tSize);
             byte* beginLUT = (byte*)(ptrLUT.ToPointer());
 
             for (int i = 0; i < tSize; i++)
@@ -223,7 +223,7 @@ namespace Maps.Common.Shaders
                 *(beginLUT + 1) = Gc;
                 *(beginLUT + 2) = Rc;
                 *(beginLUT + 3) = A;
-                beginLUT += bitsPerPixel;
+                beginLUT += bytesPerPixel;
             }
 
             beginLUT = ((byte*)(ptrLUT.ToPointer()));
