@@ -206,14 +206,14 @@ namespace Maps.Common.Various
         }
 
         /// <summary>
-        /// The keepRunning flag actually means "stop". The loop ends once quitWorkerThreads is
-        /// signalled, either while waiting or between two requests.
+        /// The loop ends once quitWorkerThreads is signalled, either while waiting or between two
+        /// requests.
         /// </summary>
         private void ImageThread()
         {
-            bool keepRunning = false;
+            bool quitRequested = false;
             this.ThreadInitialize();
-            while (!keepRunning)
+            while (!quitRequested)
             {
                 switch (WaitHandle.WaitAny(
                     new WaitHandle[] {
@@ -222,7 +222,7 @@ namespace Maps.Common.Various
                     }))
                 {
                     case 0: // quit request from outside
-                        keepRunning = true;
+                        quitRequested = true;
                         break;
 
                     case 1: // data in queue
@@ -267,8 +267,8 @@ namespace Maps.Common.Various
                             }
                             // A zero-timeout check lets a quit request interrupt a long backlog
                             // after the current request.
-                            keepRunning = this.quitWorkerThreads.WaitOne(0);
-                            if (request == null || keepRunning)
+                            quitRequested = this.quitWorkerThreads.WaitOne(0);
+                            if (request == null || quitRequested)
                             {
                                 break;
                             }
