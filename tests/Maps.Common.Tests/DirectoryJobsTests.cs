@@ -85,6 +85,8 @@ namespace Maps.Common.Tests
                 Assert.Equal(100, lastProgress);
                 Assert.Equal("b", File.ReadAllText(Path.Combine(folder.Path, "dst", "sub", "b.txt")));
 
+                // Finished fires before IsRunning is cleared, so the second run waits for that.
+                Assert.True(SpinWait.SpinUntil(() => !copier.IsRunning, TimeSpan.FromSeconds(5)));
                 copier.Started += (s, e) => e.CancelHandler(this, EventArgs.Empty);
                 copier.DestPath = Path.Combine(folder.Path, "dst2");
                 copier.Run();
