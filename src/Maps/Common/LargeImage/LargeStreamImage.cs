@@ -211,7 +211,27 @@ namespace Maps.Common.LargeImage
 
         private static LargeImageDescriptor ReadHeader(Stream stream)
         {
-            return (LargeImageDescriptor) new BinaryFormatter().Deserialize(stream);
+            return (LargeImageDescriptor) new BinaryFormatter { Binder = new DescriptorBinder() }.Deserialize(stream);
+        }
+
+        /// <summary>
+        /// Lets the header name only the descriptor and its encoding, so no other type in a file
+        /// is ever created.
+        /// </summary>
+        private sealed class DescriptorBinder : System.Runtime.Serialization.SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                foreach (var type in new[] { typeof(LargeImageDescriptor), typeof(RawImage.Encoding) })
+                {
+                    if (type.FullName == typeName)
+                    {
+                        return type;
+                    }
+                }
+
+                throw new System.Runtime.Serialization.SerializationException("Unexpected type in image header: " + typeName);
+            }
         }
 
         private static void AllocateStream(Stream stream, LargeImageDescriptor descriptor)
