@@ -94,6 +94,7 @@ namespace Maps.Common.Tests
         {
             public int Id;
             public int FailuresLeft;
+            public bool Throws;
         }
 
         private class Worker : QueuedJobWorker<Job>
@@ -103,6 +104,11 @@ namespace Maps.Common.Tests
             protected override bool DoWork(Job job)
             {
                 lock (Runs) Runs.Add(job.Id);
+                if (job.Throws)
+                {
+                    job.Throws = false;
+                    throw new InvalidOperationException("job failed");
+                }
                 return job.FailuresLeft-- <= 0;
             }
 
@@ -137,6 +143,17 @@ namespace Maps.Common.Tests
                 suspended.ResumeWork();
                 Assert.True(job.Finished.WaitOne(TimeSpan.FromSeconds(10)));
                 suspended.Stop();
+            }
+            using (var failing = new Worker())
+            {
+                // A job that throws ends the thread; the next enqueue starts a new one.
+                failing.EnqueueJob(new Job { Id = 5, Throws = true });
+                Assert.True(SpinWait.SpinUntil(() => failing.HasTerminated, TimeSpan.FromSeconds(10)));
+                var next = new Job { Id = 6 };
+                failing.EnqueueJob(next);
+                Assert.True(next.Finished.WaitOne(TimeSpan.FromSeconds(10)));
+                failing.Stop();
+                Assert.Equal(new[] { 5, 5, 6 }, failing.Runs);
             }
         }
 

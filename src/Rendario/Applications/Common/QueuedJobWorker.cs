@@ -125,9 +125,10 @@ namespace Rendario.Applications.Common
                     {
                         // Create and start the thread
                         workerThreadState = WorkerThreadStateEnum.Running;
+                        workerThreadFinishedEvent.Reset();
                         workerThread = new BackgroundWorker();
                         workerThread.DoWork += workerThread_DoWork;
-                        // Once started the thread is never set back to null except by Dispose, so
+                        // The thread is set back to null only when it exits, so while it runs
                         // later enqueues only wake it.
                         workerThread.RunWorkerAsync();
                     }
@@ -315,14 +316,18 @@ namespace Rendario.Applications.Common
             }
             catch (Exception ex)
             {
-                // Any exception from DoWork ends the thread for good; later enqueues do not
-                // restart it, since workerThread stays set.
+                // Any exception from DoWork ends this thread; the next EnqueueJobs or Resume starts
+                // a new one, which takes the failed job again.
                 Log.Error("Exception in QueuedJobWorker<>", ex);
             }
             finally
             {
                 // Signalled on every exit path so Stop and HasTerminated do not wait forever.
-                workerThreadFinishedEvent.Set();
+                lock (workerQueue)
+                {
+                    workerThreadFinishedEvent.Set();
+                    workerThread = null;
+                }
             }
 
             GC.KeepAlive(worker);
@@ -391,6 +396,7 @@ namespace Rendario.Applications.Common
                 {
                     // Create and start the thread, as EnqueueJobs does when not suspended
                     workerThreadState = WorkerThreadStateEnum.Running;
+                    workerThreadFinishedEvent.Reset();
                     workerThread = new BackgroundWorker();
                     workerThread.DoWork += workerThread_DoWork;
                     workerThread.RunWorkerAsync();
