@@ -30,11 +30,11 @@ namespace System.Windows.Media.Imaging
             try {
                 unsafe
                 {
-                    // The destination stride is never passed, so each output row is written
-                    // straight after the previous one with no padding.
+                    // Each output row starts at a multiple of the destination stride, which may be
+                    // padded past the row's pixels.
                     BilinearShrinkHalfSize((byte*)bmp.BackBuffer, (byte*)res.BackBuffer,
                         bmp.PixelWidth, bmp.PixelHeight, bytesPerPixel, bmp.BackBufferStride,
-                        zeroIsTransparent);
+                        res.BackBufferStride, zeroIsTransparent);
                 }
             } finally {
                 res.Unlock();
@@ -46,14 +46,14 @@ namespace System.Windows.Media.Imaging
         /// Routes on bytes per pixel only, so a 16-bit single-channel format and any 2-byte format
         /// go to the same 16-bit path.
         /// </summary>
-        unsafe private static void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, bool zeroIsTransparent = false)
+        unsafe private static void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             if(pixelSizeBytes == 1) {
-                BilinearShrinkHalfSize8bit(srcPixels, dstPixels, widthSource, heightSource, srcStride, zeroIsTransparent);
+                BilinearShrinkHalfSize8bit(srcPixels, dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
             } else if(pixelSizeBytes == 2) {
-                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, zeroIsTransparent);
+                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
             } else {
-                BilinearShrinkHalfSizeColor(srcPixels, dstPixels, widthSource, heightSource, pixelSizeBytes, srcStride);
+                BilinearShrinkHalfSizeColor(srcPixels, dstPixels, widthSource, heightSource, pixelSizeBytes, srcStride, dstStride);
             }
         }
 
@@ -61,7 +61,7 @@ namespace System.Windows.Media.Imaging
         /// Reads and writes 16-bit samples; the source stride is given in bytes and is halved below
         /// to index ushort elements.
         /// </summary>
-        unsafe private static void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, bool zeroIsTransparent = false)
+        unsafe private static void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             int widthDestination = widthSource / 2;
             int heightDestination = heightSource / 2;
@@ -90,6 +90,7 @@ namespace System.Windows.Media.Imaging
             //x is the column
             for(int y = 0; y < heightDestination; ++y)
             {
+                destinationIndex = y * (dstStride / 2);
                 for(int x = 0; x < widthDestination; ++x)
                 {
                     //Store our four corners
@@ -141,7 +142,7 @@ namespace System.Windows.Media.Imaging
         /// Same averaging as the 16-bit path, on one byte per pixel, with the stride used directly
         /// as a byte offset.
         /// </summary>
-        unsafe private static void BilinearShrinkHalfSize8bit(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int srcStride, bool zeroIsTransparent = false)
+        unsafe private static void BilinearShrinkHalfSize8bit(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             int widthDestination = widthSource / 2;
             int heightDestination = heightSource / 2;
@@ -165,6 +166,7 @@ namespace System.Windows.Media.Imaging
             //x is the column
             for(int y = 0; y < heightDestination; ++y)
             {
+                destinationIndex = y * dstStride;
                 for(int x = 0; x < widthDestination; ++x)
                 {
                     //Store our four corners
@@ -213,7 +215,7 @@ namespace System.Windows.Media.Imaging
         /// Expects 32 bits per pixel color WriteableBitmap. We ignore the 
         /// red-green-blue-alpha byte ordering and just operate on all 4 bytes independently to compute half-size bilinear shrink.
         /// </summary>
-        unsafe private static void BilinearShrinkHalfSizeColor(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride)
+        unsafe private static void BilinearShrinkHalfSizeColor(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, int dstStride)
         {
             // Each channel is averaged on its own; with 3 bytes per pixel the fourth byte is
             // neither read nor written.
@@ -239,6 +241,7 @@ namespace System.Windows.Media.Imaging
             //y is the row to write to in the scaled down output
             //x is the column
             for(int y=0; y < heightDestination; ++y) {
+                 destinationIndex = y * dstStride;
                  for(int x=0; x < widthDestination; ++x) {
                     //Store our four corners
                     xSourceCoord = (int)((x) * vratio);
