@@ -17,8 +17,8 @@ namespace System.Windows.Media.Imaging
         /// <returns></returns>
         public static WriteableBitmap BilinearShrinkHalfSize(WriteableBitmap bmp, bool zeroIsTransparent = false)
         {
-            // Integer division, so the pixel size is in whole bytes: 1 selects the 8-bit path, 2
-            // the 16-bit path, and anything else the per-channel path.
+            // Integer division, so the pixel size is in whole bytes: 1 selects the 8-bit path, 2, 6
+            // and 8 the 16-bit path, and anything else the per-channel path.
             int bytesPerPixel = bmp.Format.BitsPerPixel / 8;
             // Odd sizes lose their last row or column; a 1-pixel-wide or 1-pixel-high source gives
             // a zero-sized result.
@@ -44,24 +44,25 @@ namespace System.Windows.Media.Imaging
 
         /// <summary>
         /// Routes on bytes per pixel only, so a 16-bit single-channel format and any 2-byte format
-        /// go to the same 16-bit path.
+        /// go to the same 16-bit path, as do the 6- and 8-byte formats of three or four 16-bit
+        /// samples.
         /// </summary>
         unsafe private static void BilinearShrinkHalfSize(byte* srcPixels, byte* dstPixels, int widthSource, int heightSource, int pixelSizeBytes, int srcStride, int dstStride, bool zeroIsTransparent = false)
         {
             if(pixelSizeBytes == 1) {
                 BilinearShrinkHalfSize8bit(srcPixels, dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
-            } else if(pixelSizeBytes == 2) {
-                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, dstStride, zeroIsTransparent);
+            } else if(pixelSizeBytes == 2 || pixelSizeBytes == 6 || pixelSizeBytes == 8) {
+                BilinearShrinkHalfSize16bit((ushort*)srcPixels, (ushort*)dstPixels, widthSource, heightSource, srcStride, dstStride, pixelSizeBytes / 2, zeroIsTransparent);
             } else {
                 BilinearShrinkHalfSizeColor(srcPixels, dstPixels, widthSource, heightSource, pixelSizeBytes, srcStride, dstStride);
             }
         }
 
         /// <summary>
-        /// Reads and writes 16-bit samples; the source stride is given in bytes and is halved below
-        /// to index ushort elements.
+        /// Reads and writes 16-bit samples, each of a pixel's samples averaged on its own; the source
+        /// stride is given in bytes and is halved below to index ushort elements.
         /// </summary>
-        unsafe private static void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, bool zeroIsTransparent = false)
+        unsafe private static void BilinearShrinkHalfSize16bit(ushort* srcPixels, ushort* dstPixels, int widthSource, int heightSource, int srcStride, int dstStride, int samplesPerPixel, bool zeroIsTransparent = false)
         {
             int widthDestination = widthSource / 2;
             int heightDestination = heightSource / 2;
@@ -91,10 +92,10 @@ namespace System.Windows.Media.Imaging
             for(int y = 0; y < heightDestination; ++y)
             {
                 destinationIndex = y * (dstStride / 2);
-                for(int x = 0; x < widthDestination; ++x)
+                for(int x = 0; x < widthDestination * samplesPerPixel; ++x)
                 {
                     //Store our four corners
-                    xSourceCoord = (int)((x) * vratio);
+                    xSourceCoord = (int)((x / samplesPerPixel) * vratio);
                     ySourceCoord = (int)((y) * hratio);
                     x1Coord = xSourceCoord + 1;
                     // Clamps the right neighbour to the last column so the read stays inside the
@@ -110,13 +111,13 @@ namespace System.Windows.Media.Imaging
                     }
 
                     //Grab the four corners around the destination (x,y) pixel
-                    sourceIndex = (ySourceCoord * strideUShort) + xSourceCoord;
+                    sourceIndex = (ySourceCoord * strideUShort) + xSourceCoord * samplesPerPixel + x % samplesPerPixel;
                     uc_11 = srcPixels[sourceIndex];
-                    sourceIndex = (ySourceCoord * strideUShort) + x1Coord; //on the last-x, x+1 is off the end
+                    sourceIndex = (ySourceCoord * strideUShort) + x1Coord * samplesPerPixel + x % samplesPerPixel; //on the last-x, x+1 is off the end
                     uc_12 = srcPixels[sourceIndex];
-                    sourceIndex = (y1Coord * strideUShort) + xSourceCoord; //y+1 is off the end
+                    sourceIndex = (y1Coord * strideUShort) + xSourceCoord * samplesPerPixel + x % samplesPerPixel; //y+1 is off the end
                     uc_21 = srcPixels[sourceIndex];
-                    sourceIndex = (y1Coord * strideUShort) + x1Coord;
+                    sourceIndex = (y1Coord * strideUShort) + x1Coord * samplesPerPixel + x % samplesPerPixel;
                     uc_22 = srcPixels[sourceIndex];
 
                     // With zeroIsTransparent set, any zero corner makes the output zero, so masked
