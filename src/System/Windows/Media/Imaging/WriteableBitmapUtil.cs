@@ -20,6 +20,12 @@ namespace System.Windows.Media.Imaging
             // Integer division, so the pixel size is in whole bytes: 1 selects the 8-bit path, 2, 6
             // and 8 the 16-bit path, and anything else the per-channel path.
             int bytesPerPixel = bmp.Format.BitsPerPixel / 8;
+            // Formats of fewer than 8 bits per pixel and the packed 5-5-5 and 5-6-5 formats have no
+            // path that averages them.
+            if (bytesPerPixel == 0 || bmp.Format == PixelFormats.Bgr555 || bmp.Format == PixelFormats.Bgr565)
+            {
+                throw new NotSupportedException("Cannot halve a bitmap in format " + bmp.Format + ".");
+            }
             // Odd sizes lose their last row or column; a 1-pixel-wide or 1-pixel-high source gives
             // a zero-sized result.
             var res = new WriteableBitmap(bmp.PixelWidth / 2, bmp.PixelHeight / 2,
