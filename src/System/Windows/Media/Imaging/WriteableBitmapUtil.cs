@@ -26,8 +26,8 @@ namespace System.Windows.Media.Imaging
             {
                 throw new NotSupportedException("Cannot halve a bitmap in format " + bmp.Format + ".");
             }
-            // Odd sizes lose their last row or column; a 1-pixel-wide or 1-pixel-high source gives
-            // a zero-sized result.
+            // Odd sizes lose their last row or column; a 1-pixel-wide or 1-pixel-high source would
+            // give a zero-sized result, which the WriteableBitmap constructor refuses by throwing.
             var res = new WriteableBitmap(bmp.PixelWidth / 2, bmp.PixelHeight / 2,
                 bmp.DpiX, bmp.DpiY, bmp.Format, null);
             // Only the destination is locked while the raw back buffer is written; the source
