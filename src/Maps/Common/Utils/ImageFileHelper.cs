@@ -444,6 +444,14 @@ namespace Maps.Common.Utils
             this.ChannelColors = new Color[] { Colors.White };
             this.Progress = 0;
 
+            // A TIFF handle from an earlier file is closed, because GetImageParts reads from it
+            // before it looks at the mode.
+            if (this.tiff != null)
+            {
+                this.tiff.Dispose();
+                this.tiff = null;
+            }
+
             this.filename = filename;
 
             string extension = Path.GetExtension(filename).ToLower();
@@ -586,6 +594,14 @@ namespace Maps.Common.Utils
             this.importerMode = ImporterMode.AlrinorMatrix;
             this.alrinorImageMatrix = matrix;
 
+            // A TIFF handle from an earlier file is closed, because GetImageParts reads from it
+            // before it looks at the mode.
+            if (this.tiff != null)
+            {
+                this.tiff.Dispose();
+                this.tiff = null;
+            }
+
             List<string> seriesNames = new List<string>();
             foreach (var image in matrix.Images)
             {
@@ -611,6 +627,14 @@ namespace Maps.Common.Utils
         {
             this.importerMode = ImporterMode.ZenvetoMatrix;
             this.zenvetoImageMatrix = matrix;
+
+            // A TIFF handle from an earlier file is closed, because GetImageParts reads from it
+            // before it looks at the mode.
+            if (this.tiff != null)
+            {
+                this.tiff.Dispose();
+                this.tiff = null;
+            }
 
             List<string> seriesNames = new List<string>();
             foreach (ZenvetoMatrixImage image in matrix.Images)
