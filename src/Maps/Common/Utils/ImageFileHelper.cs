@@ -870,6 +870,11 @@ namespace Maps.Common.Utils
                     image.TIndex == this.currentTimeFrame;
             });
 
+            if (matchingImage == null)
+            {
+                throw new ArgumentOutOfRangeException("value", String.Format("No image of this tile has plane {0}, channel {1} and time {2}.", this.currentZPlane, this.currentChannel, this.currentTimeFrame));
+            }
+
             this.UpdatePropertiesBasedOnCurrentMatrixImage(matchingImage);
         }
 
@@ -886,6 +891,11 @@ namespace Maps.Common.Utils
                     image.Index.Channel == this.currentChannel &&
                     image.Index.TimeFrame == this.currentTimeFrame;
             });
+
+            if (matchingImage == null)
+            {
+                throw new ArgumentOutOfRangeException("value", String.Format("No image of this tile has plane {0}, channel {1} and time {2}.", this.currentZPlane, this.currentChannel, this.currentTimeFrame));
+            }
 
             this.UpdatePropertiesBasedOnCurrentMatrixImage(matchingImage);
         }
