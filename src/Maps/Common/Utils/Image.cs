@@ -195,6 +195,7 @@ namespace Maps.Common.Utils
 									if (!string.IsNullOrEmpty(entry.Key))
 									{
 										omeWritePrefix = entry.Key;
+										omeReadPrefix = omeWritePrefix + ':';
 										break;
 									}
 									// Empty prefix means the file has OME namespace url defined directly in xmlns
