@@ -145,11 +145,11 @@ namespace Maps.Common.Various
             ImageRequest request = new ImageRequest(imageRequestKey, channelRecords, multiParams, result);
             lock (this.imageRequestQueue)
             {
-                // A request with the same key that is still queued is shared, so concurrent
-                // callers wait on one job. That job writes into the result bitmap of the first
-                // caller, and the result of a later caller is left untouched.
+                // A request with the same key and result bitmap that is still queued is shared,
+                // so concurrent callers wait on one job. A caller with another result bitmap
+                // queues its own request.
                 ImageRequest requestInQueue = this.imageRequestQueue.Get(request.Key);
-                if (requestInQueue == null)
+                if (requestInQueue == null || requestInQueue.Result != result)
                 {
                     // add the request, wait for completition
                     this.imageRequestQueue.Add(request);
