@@ -219,6 +219,12 @@ namespace Maps.Common.Tests
                 held.Dispose();
                 Assert.Throws<ArgumentException>(() => first.Width);
                 Assert.False(cache.Add("huge", new Bitmap(100, 100, PixelFormat.Format32bppArgb)));
+
+                // The invalid mark follows its bitmap when two keys swap.
+                cache.Invalidate("third");
+                Assert.True(cache.Swap("third", "fourth"));
+                Assert.True(cache.IsInvalid("fourth"));
+                Assert.False(cache.IsInvalid("third"));
             }
 
             using (var rawCache = new RawImageCache(3000))

@@ -69,6 +69,23 @@ namespace Maps.Common.Various
             base.OnMoved(srcKey, destKey);
         }
 
+        protected override void OnSwapped(string key1, string key2)
+        {
+            lock (invalidBitmapKeys)
+            {
+                bool key1Invalid = invalidBitmapKeys.Remove(key1);
+                if (invalidBitmapKeys.Remove(key2))
+                {
+                    invalidBitmapKeys.Add(key1);
+                }
+                if (key1Invalid)
+                {
+                    invalidBitmapKeys.Add(key2);
+                }
+            }
+            base.OnSwapped(key1, key2);
+        }
+
         public void Invalidate(string key)
         {
             lock (invalidBitmapKeys)
