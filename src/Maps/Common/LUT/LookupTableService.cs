@@ -12,24 +12,26 @@ using System.Threading.Tasks;
 namespace Maps.Common.LUT
 {
     /// <summary>
-    /// Loads every embedded Alrinor lookup table on a background task. Reads take the same lock as
-    /// the load, so a lookup that starts while the load holds the lock waits for it to finish. A
-    /// lookup that takes the lock before the load does can return null.
+    /// Loads every embedded Alrinor lookup table on a background task. A lookup first waits for
+    /// that task to end, so it never answers before the load has ended.
     /// </summary>
     public class LookupTableService : ILookupTableService
     {
         private readonly Dictionary<string, ILookupTable> lookUpTables = new Dictionary<string, ILookupTable>();
         private readonly object lutInitializationLockObject = new object();
+        private readonly Task loadingTask;
 
         public LookupTableService()
         {
-            // Fire-and-forget: an exception thrown while loading is not observed, and any tables
-            // not yet added stay missing.
-            AddAlrinorLUTsAsync();
+            // An exception thrown while loading is not observed; the tables added before it stay,
+            // and the rest are missing.
+            loadingTask = AddAlrinorLUTsAsync();
         }
 
         public ILookupTable GetLookupTable( string lutName )
         {
+            // WaitAny does not throw when the load failed.
+            Task.WaitAny( loadingTask );
             lock ( lutInitializationLockObject )
             {
                 // Returns null for an unknown name. A null name throws, because dictionary keys
@@ -98,9 +100,9 @@ namespace Maps.Common.LUT
             return result;
         }
 
-        private void AddAlrinorLUTsAsync()
+        private Task AddAlrinorLUTsAsync()
         {
-            Task.Run( () => AddAlrinorLUTs() );
+            return Task.Run( () => AddAlrinorLUTs() );
         }
 
         private void AddAlrinorLUTs()
